@@ -1,0 +1,12 @@
+namespace DaxscillaEditor.Configuration
+{
+	/// <summary>
+	/// Controls how strictly typed text filters the completion list.
+	/// </summary>
+	public enum AutoCompleteFilterMode
+	{
+		ExactOnly,
+		ExactAndFirstLetter,
+		ExactAndIncrementalLetter
+	}
+}
