@@ -15,6 +15,7 @@ using DaxscillaEditor.PopupControl;
 using DaxscillaEditor.Utilities;
 using Microsoft.AnalysisServices.Tabular;
 using ScintillaNET;
+using UpdateChange = ScintillaNET.UpdateChange;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -335,19 +336,19 @@ namespace DaxscillaEditor
             IndentationGuides = IndentView.LookBoth;
             // Container lexing means Scintilla raises StyleNeeded and OnStyleNeeded does all
             // colouring from the DAX tokens.
-            Lexer = Lexer.Container;
+            Lexer = ScintillaNET.Lexer.Container;
 
             FoldDisplayTextSetStyle(FoldDisplayText.Boxed);
         }
 
         protected override void PopulateContextMenu()
         {
-            AddContextMenuItemFromCommand(Commands.DaxscillaCommand.GoToDefinition);
-            AddContextMenuItemFromCommand(Commands.DaxscillaCommand.FindAllReferences);
+            AddContextMenuItemFromCommand(Commands.DaxscillaCommands.GoToDefinition);
+            AddContextMenuItemFromCommand(Commands.DaxscillaCommands.FindAllReferences);
             AddContextMenuSpace();
-            AddContextMenuItemFromCommand(Commands.DaxscillaCommand.RenameOccurrences);
-            AddContextMenuItemFromCommand(Commands.DaxscillaCommand.ExtractMeasure);
-            AddContextMenuItemFromCommand(Commands.DaxscillaCommand.ExtractVariable);
+            AddContextMenuItemFromCommand(Commands.DaxscillaCommands.RefactorRename);
+            AddContextMenuItemFromCommand(Commands.DaxscillaCommands.ExtractMeasure);
+            AddContextMenuItemFromCommand(Commands.DaxscillaCommands.ExtractVariable);
             AddContextMenuSpace();
             base.PopulateContextMenu();
         }
@@ -381,7 +382,7 @@ namespace DaxscillaEditor
                 // Ctrl + Left
                 case Keys.Control | Keys.Left:
                     var prevToken = Tokens.GetTokenAtPos(Position - 1);
-                    if (prevToken.Type == DaxLexer.COLUMN || prevToken.Type == DaxLexer.IDENTIFIER || prevToken.Type == DaxLexer.TICK)
+                    if (prevToken.Type == DaxLexer.BRACKETED_IDENTIFIER || prevToken.Type == DaxLexer.IDENTIFIER || prevToken.Type == DaxLexer.TICK)
                     {
                         // Jumps to the start of the token just before the caret, e.g. from the end
                         // of [Sales Amount] to before its opening bracket.
@@ -392,7 +393,7 @@ namespace DaxscillaEditor
                 // Ctrl + Right
                 case Keys.Control | Keys.Right:
                     var currToken = Tokens.GetTokenAtPos(Position);
-                    if (currToken.Type == DaxLexer.COLUMN || currToken.Type == DaxLexer.IDENTIFIER || currToken.Type == DaxLexer.TICK)
+                    if (currToken.Type == DaxLexer.BRACKETED_IDENTIFIER || currToken.Type == DaxLexer.IDENTIFIER || currToken.Type == DaxLexer.TICK)
                     {
 
                         // StopIndex is inclusive, so StopIndex + 1 puts the caret just after the
@@ -404,7 +405,7 @@ namespace DaxscillaEditor
                 // Ctrl + BackSpace
                 case Keys.Control | Keys.Back:
                     var prevTokenForDeletion = Tokens.GetTokenAtPos(Position - 1);
-                    if (prevTokenForDeletion.Type == DaxLexer.COLUMN || prevTokenForDeletion.Type == DaxLexer.IDENTIFIER || prevTokenForDeletion.Type == DaxLexer.TICK)
+                    if (prevTokenForDeletion.Type == DaxLexer.BRACKETED_IDENTIFIER || prevTokenForDeletion.Type == DaxLexer.IDENTIFIER || prevTokenForDeletion.Type == DaxLexer.TICK)
                     {
                         Position = prevTokenForDeletion.StartIndex;
                         // Length is StopIndex - StartIndex + 1 because StopIndex is inclusive: a
@@ -416,7 +417,7 @@ namespace DaxscillaEditor
                 // Ctrl + Delete
                 case Keys.Control | Keys.Delete:
                     var currTokenForDeletion = Tokens.GetTokenAtPos(Position);
-                    if (currTokenForDeletion.Type == DaxLexer.COLUMN || currTokenForDeletion.Type == DaxLexer.IDENTIFIER || currTokenForDeletion.Type == DaxLexer.TICK)
+                    if (currTokenForDeletion.Type == DaxLexer.BRACKETED_IDENTIFIER || currTokenForDeletion.Type == DaxLexer.IDENTIFIER || currTokenForDeletion.Type == DaxLexer.TICK)
                     {
 
                         Position = currTokenForDeletion.StartIndex;
@@ -658,9 +659,9 @@ namespace DaxscillaEditor
                 if (lastCharAdded == -1)
                 {
                     CalltipManager.UpdateCalltipInfo();
-                    AutoCompleteManager.HandleUpdateUI(e.Change);
+                    AutoCompleteManager.HandleUpdateUI((Contracts.UpdateChange)e.Change);
                 }
-                CalltipManager.HandleUpdateUI(e.Change);
+                CalltipManager.HandleUpdateUI((Contracts.UpdateChange)e.Change);
 
                 lastPosition = CurrentPosition;
                 lastCharAdded = -1;
@@ -1174,7 +1175,7 @@ namespace DaxscillaEditor
                 var tokenIsKeyword = token.IsKeyword();
                 var tokenIsProperty = token.IsProperty();
                 var tokenIsFunction = token.IsFunction();
-                var tokenIsVariable = TokenIsVariable(token) && next.Type != DaxLexer.TICK;
+                var tokenIsVariable = TokenIsVariable(token) && next.Type != DaxLexer.BRACKETED_IDENTIFIER;
                 var tokenIsMaybeTableRef = !tokenIsVariable && token.IsMaybeTableRef();
                 var tokenIsMeasureRef = (token.IsColumnOrMeasureRef() &&  measureCache.Contains(token.Text)) || tokenIsMaybeTableRef && next.IsColumnOrMeasureRef() && measureCache.Contains(next.Text);
                 var tokenIsColumnRef = (token.IsColumnOrMeasureRef() && !measureCache.Contains(token.Text)) || tokenIsMaybeTableRef && next.IsColumnOrMeasureRef() && !measureCache.Contains(next.Text);
@@ -1222,11 +1223,11 @@ namespace DaxscillaEditor
                         SetStyling(styleBits, (int)DaxStyle.Comment);
                     }
                 }
-                else if (token.Type == DaxLexer.STRING || token.Type == DaxLexer.QUOTE_SINGLE)
+                else if (token.Type == DaxLexer.QUOTE_DOUBLE || token.Type == DaxLexer.QUOTE_SINGLE)
                 {
                     SetStyling(styleBits, (int)DaxStyle.Bracket);
                 }
-                else if (token.Type == DaxLexer.QUOTE_DOUBLE || token.Type == DaxLexer.NUMBER)
+                else if (token.Type == DaxLexer.STRING || token.Type == DaxLexer.NUMBER)
                 {
                     SetStyling(styleBits, (int)DaxStyle.String);
                 }
@@ -1538,7 +1539,7 @@ namespace DaxscillaEditor
         /// </summary>
         private bool TokenIsVariable(IToken token)
         {
-            if (token.Type != DaxLexer.COLUMN)
+            if (token.Type != DaxLexer.ID)
             {
                 return false;
             }
@@ -1559,7 +1560,7 @@ namespace DaxscillaEditor
                     if (Tokens[i].Type == DaxLexer.VAR)
                     {
                         var nextNonWs = Tokens.GetNextNonWhitespace(i);
-                        if (nextNonWs.Type == DaxLexer.COLUMN)
+                        if (nextNonWs.Type == DaxLexer.ID)
                         {
                             daxVariables.Add(nextNonWs.Text);
                             if (nextNonWs.Text.EqualsI(tokenText))

@@ -913,3 +913,7 @@ namespace DaxscillaEditor
         }
     }
 }
+
+namespace DaxscillaEditor.Features.Formatting
+{
+}

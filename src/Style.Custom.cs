@@ -1,7 +1,6 @@
 using ScintillaNET;
 using System.Drawing;
 using System.Windows.Forms;
-using View = ScintillaNET.View;
 
 namespace DaxscillaEditor
 {

@@ -14,6 +14,10 @@ namespace DaxscillaEditor.Commands
 		public const int ShowCalltip = 1004;
 		public const int InlineMeasure = 1005;
 		public const int DefineMeasure = 1006;
+		public const int GoToDefinition = 1007;
+		public const int FindAllReferences = 1008;
+		public const int ExtractMeasure = 1009;
+		public const int ExtractVariable = 1010;
 
 		/// <summary>
 		/// Dictionary-style Add is used, so calling this twice on the same editor would hit

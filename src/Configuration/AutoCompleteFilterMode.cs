@@ -5,7 +5,7 @@ namespace DaxscillaEditor.Configuration
 	/// </summary>
 	public enum AutoCompleteFilterMode
 	{
-		ExactOnly,
+		Contains,
 		ExactAndFirstLetter,
 		ExactAndIncrementalLetter
 	}

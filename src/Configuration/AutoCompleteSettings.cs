@@ -7,7 +7,7 @@ namespace DaxscillaEditor.Configuration
 	/// </summary>
 	public enum DaxAutoCompleteMode
 	{
-		Immediate,
+		AlwaysShow,
 		AfterWhitespaceOnly
 	}
 

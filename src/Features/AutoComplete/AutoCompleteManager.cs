@@ -1,6 +1,7 @@
 namespace DaxscillaEditor.Features.AutoComplete
 {
     using Antlr4.Runtime;
+    using DaxscillaEditor.Configuration;
     using DaxscillaEditor.Contracts;
     using DaxscillaEditor.Features.Calltips;
     using DaxscillaEditor.PopupControl;
@@ -1364,6 +1365,14 @@ namespace DaxscillaEditor.Features.AutoComplete
             }
 
             return node.HasAncestor<T>();
+        }
+
+        /// <summary>
+        /// Like IsIn&lt;T&gt;, for a node of type T that also matches the predicate.
+        /// </summary>
+        private bool IsIn<T>(DaxBaseNode node, Func<T, bool> predicate)
+        {
+            return node is T self && predicate(self) || node.HasAncestor(n => n is T t && predicate(t));
         }
 
         private void AddDdlObjectProps(IToken opener, DaxBaseNode node)

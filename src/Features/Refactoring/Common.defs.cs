@@ -9,4 +9,13 @@ namespace DaxscillaEditor.Features.Refactoring
 		Variable,
 		ExtensionColumn
 	}
+
+	/// <summary>
+	/// A text range [Start, End) that is moved in place as the text around it changes.
+	/// </summary>
+	public class Range
+	{
+		public int Start { get; set; }
+		public int End { get; set; }
+	}
 }
