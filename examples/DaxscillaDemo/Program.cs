@@ -8,7 +8,7 @@ namespace DaxscillaDemo
     /// <summary>
     /// The host's part: a form with a docked editor over a small model.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         [STAThread]
         private static void Main()
@@ -24,7 +24,7 @@ namespace DaxscillaDemo
             Application.Run(form);
         }
 
-        private static Model BuildModel()
+        public static Model BuildModel()
         {
             var product = new Table { Name = "Product" };
             product.Columns.Add(new Column { Name = "ProductKey", DataType = DataType.Int64 });
