@@ -188,7 +188,7 @@ namespace DaxscillaEditor
         private readonly HashSet<string> daxVariables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 
-        private int lastCharAdded;
+        private int lastCharAdded = -1;
 
         private Model model;
         [Browsable(false)]
@@ -690,6 +690,9 @@ namespace DaxscillaEditor
             {
                 // closed tooltip
                 currentToolTip.Hide(this);
+                // A scroll that did not move the caret skips the cursor-driven block above, so
+                // the calltip popup is told here (it hides on a pure scroll).
+                CalltipManager.Popup.HandleUpdateUI((Contracts.UpdateChange)e.Change);
             }
             base.OnUpdateUI(e);
         }
