@@ -31,6 +31,42 @@ namespace DaxscillaEditor.Commands
 			daxscilla.commands.Add(FormatLine, new FormatLineCommand(daxscilla));
 			daxscilla.commands.Add(InlineMeasure, new InlineMeasureCommand(daxscilla));
 			daxscilla.commands.Add(DefineMeasure, new DefineMeasureCommand(daxscilla));
+			daxscilla.commands.Add(GoToDefinition, new GoToDefinitionCommand(daxscilla));
+			daxscilla.commands.Add(FindAllReferences, new FindAllReferencesCommand(daxscilla));
+			daxscilla.commands.Add(ExtractMeasure, new ExtractMeasureCommand(daxscilla));
+			daxscilla.commands.Add(ExtractVariable, new ExtractVariableCommand(daxscilla));
+		}
+
+		private class GoToDefinitionCommand : DaxscillaCommand
+		{
+			public GoToDefinitionCommand(Daxscilla daxscilla) : base(daxscilla) { }
+			public override string Name => "Go To Definition";
+			public override bool CanExecute => Editor.RefactorManager.CanGoToDefinition;
+			public override void Execute() => Editor.RefactorManager.GoToDefinition();
+		}
+
+		private class FindAllReferencesCommand : DaxscillaCommand
+		{
+			public FindAllReferencesCommand(Daxscilla daxscilla) : base(daxscilla) { }
+			public override string Name => "Find All References";
+			public override bool CanExecute => Editor.RefactorManager.CanFindAllReferences;
+			public override void Execute() => Editor.RefactorManager.FindAllReferences();
+		}
+
+		private class ExtractMeasureCommand : DaxscillaCommand
+		{
+			public ExtractMeasureCommand(Daxscilla daxscilla) : base(daxscilla) { }
+			public override string Name => "Extract Measure";
+			public override bool CanExecute => Editor.RefactorManager.CanExtractMeasure;
+			public override void Execute() => Editor.RefactorManager.ExtractMeasure();
+		}
+
+		private class ExtractVariableCommand : DaxscillaCommand
+		{
+			public ExtractVariableCommand(Daxscilla daxscilla) : base(daxscilla) { }
+			public override string Name => "Extract Variable";
+			public override bool CanExecute => Editor.RefactorManager.CanExtractVariable;
+			public override void Execute() => Editor.RefactorManager.ExtractVariable();
 		}
 
 		private class InlineMeasureCommand : DaxscillaCommand

@@ -619,5 +619,193 @@ namespace DaxscillaEditor.Features.Refactoring
                 }
             }
         }
+    
+
+        public bool CanGoToDefinition => DefinitionNode() != null;
+        public bool CanFindAllReferences => References()?.Count > 0;
+        public bool CanExtractVariable => ExtractVariableTarget(SelectedExpression()) != null;
+        public bool CanExtractMeasure => ExtractMeasureTarget(SelectedExpression()) != null;
+
+        /// <summary>The declaration of the variable or query measure under the caret, or null.</summary>
+        private DaxBaseNode DefinitionNode()
+        {
+            switch (daxscilla.GetNodeAtCursor())
+            {
+                case VariableRefNode variableRefNode:
+                    return variableRefNode.Variable?.Expression.Parent as VariableDeclarationNode;
+                case MeasureRefNode measureRefNode:
+                    return measureRefNode.DeclarationNode as MeasureDeclarationNode;
+            }
+            return null;
+        }
+
+        public void GoToDefinition()
+        {
+            DaxBaseNode declaration = DefinitionNode();
+            if (declaration != null)
+            {
+                // A variable's caret goes to its name; a query measure's to the start of its MEASURE.
+                daxscilla.GotoPosition(declaration is VariableDeclarationNode variableDeclarationNode ? variableDeclarationNode.NameFromChar : declaration.FromChar);
+            }
+        }
+
+        /// <summary>The occurrences of the variable, measure or column under the caret, or null.</summary>
+        private List<Range> References()
+        {
+            DaxBaseNode node = daxscilla.GetNodeAtCursor();
+            switch (node)
+            {
+                case VariableDeclarationNode variableDeclarationNode:
+                    return Refactoring.Refactor(variableDeclarationNode);
+                case VariableRefNode variableRefNode:
+                    return Refactoring.Refactor(variableRefNode.Variable?.Expression.Parent as VariableDeclarationNode);
+                case ColumnNameNode columnNameNode:
+                    return Refactoring.Refactor(columnNameNode);
+                case ColumnRefNode columnRefNode when columnRefNode.Column?.ExtensionColumnName != null:
+                    return Refactoring.Refactor(columnRefNode.Column.ExtensionColumnName);
+                case ColumnRefNode columnRefNode when columnRefNode.Column != null:
+                    return NodeRanges(node, n => n is ColumnRefNode c && columnRefNode.Column.Equals(c.Column));
+                case MeasureRefNode measureRefNode when measureRefNode.Measure != null || measureRefNode.DeclarationNode != null:
+                    // Two references name the same measure when they resolve to the same model
+                    // measure and the same query definition.
+                    return NodeRanges(node, n => n is MeasureRefNode m && m.Measure == measureRefNode.Measure && m.DeclarationNode == measureRefNode.DeclarationNode);
+            }
+            return null;
+        }
+
+        private static List<Range> NodeRanges(DaxBaseNode node, Func<DaxBaseNode, bool> match)
+        {
+            DaxBaseNode root = node.GetFirstAncestor(n => n.Parent == null);
+            return root.Descendants().Where(match).Select(n => new Range { Start = n.FromChar, End = n.ToChar + 1 }).ToList();
+        }
+
+        /// <summary>Marks every reference with the highlight indicator, replacing earlier marks.</summary>
+        public void FindAllReferences()
+        {
+            daxscilla.IndicatorCurrent = Daxscilla.IndicatorHighlight;
+            daxscilla.IndicatorClearRange(0, daxscilla.TextLength);
+            foreach (Range r in References() ?? new List<Range>())
+            {
+                daxscilla.IndicatorFillRange(r.Start, r.End - r.Start);
+            }
+        }
+
+        /// <summary>The error-free expression node the selection covers exactly, blanks around it ignored.</summary>
+        private DaxBaseNode SelectedExpression()
+        {
+            string text = daxscilla.GetTextRange(daxscilla.SelectionStart, daxscilla.SelectionEnd - daxscilla.SelectionStart);
+            if (!daxscilla.ParseInfo.ParsingCompleted || string.IsNullOrWhiteSpace(text))
+            {
+                return null;
+            }
+            int start = daxscilla.SelectionStart + text.Length - text.TrimStart().Length;
+            int end = daxscilla.SelectionEnd - (text.Length - text.TrimEnd().Length) - 1;
+            DaxBaseNode node = daxscilla.ParseInfo.GetNodeAtPos(start)?.GetFirstAncestor(n => n.FromChar == start && n.ToChar == end);
+            // Names, bare column arguments and statements are not values that can be moved.
+            bool expression = node != null && !node.HasError && node.Parent != null &&
+                !(node is UnknownNode || node is ColumnNameNode || node is ColumnRefNode || node is VariableDeclarationNode || node is EvaluateNode ||
+                  node is MeasureDeclarationNode || node is ColumnDeclarationNode || node is TableDeclarationNode || node is DdlObjectNode || node is DdlObjectPropertyNode);
+            return expression ? node : null;
+        }
+
+        /// <summary>
+        /// The expression of the VAR, RETURN or top-level statement holding the node, where a new
+        /// VAR can be declared; null when the node would leave a row context on the way.
+        /// </summary>
+        private DaxBaseNode ExtractVariableTarget(DaxBaseNode node)
+        {
+            DaxBaseNode target = node;
+            while (target?.Parent != null && !(target.Parent is VariableDeclarationNode || target.Parent is VariableDeclarationBlockNode ||
+                target.Parent is EvaluateNode || target.Parent is MeasureDeclarationNode || target.Parent is ColumnDeclarationNode ||
+                target.Parent is TableDeclarationNode || target.Parent is DdlObjectNode || target.Parent is DdlObjectPropertyNode))
+            {
+                target = target.Parent;
+            }
+            return target != null && target.EvaluationContext.ActiveRowContexts.Count == node.EvaluationContext.ActiveRowContexts.Count ? target : null;
+        }
+
+        /// <summary>Declares the selected expression as a new VAR and uses the variable in its place.</summary>
+        public void ExtractVariable()
+        {
+            DaxBaseNode node = SelectedExpression();
+            DaxBaseNode target = ExtractVariableTarget(node);
+            if (target == null)
+            {
+                return;
+            }
+            var names = target.GetFirstAncestor(n => n.Parent == null).Descendants().OfType<VariableDeclarationNode>().Select(v => v.Variable?.Name).ToList();
+            string name = "_Var";
+            for (int i = 1; names.Any(n => n.EqualsI(name)); i++)
+            {
+                name = "_Var" + i;
+            }
+            string expression = daxscilla.GetTextRange(node.FromChar, node.ToChar - node.FromChar + 1);
+
+            daxscilla.BeginUndoAction();
+            daxscilla.ReplaceRange(node.FromChar, node.ToChar + 1, name, true);
+            int use = node.FromChar + name.Length;
+            string declaration;
+            int at;
+            if (target.Parent is VariableDeclarationNode || target.Parent is VariableDeclarationBlockNode)
+            {
+                // In a VAR list: before the VAR holding the node, or after the last VAR for the
+                // RETURN expression, with that VAR's indentation.
+                DaxBaseNode variable = target.Parent as VariableDeclarationNode ?? ((VariableDeclarationBlockNode)target.Parent).Variables.Last();
+                string indent = new string(' ', daxscilla.GetColumn(variable.FromChar));
+                at = target.Parent is VariableDeclarationNode ? variable.FromChar : variable.ToChar + 1;
+                declaration = target.Parent is VariableDeclarationNode ? "VAR " + name + " = " + expression + Environment.NewLine + indent : Environment.NewLine + indent + "VAR " + name + " = " + expression;
+            }
+            else
+            {
+                at = target.FromChar;
+                declaration = "VAR " + name + " = " + expression + Environment.NewLine + "RETURN ";
+            }
+            int length = daxscilla.TextLength;
+            daxscilla.InsertText(at, declaration);
+            daxscilla.EndUndoAction();
+            daxscilla.GotoPosition(use + daxscilla.TextLength - length);
+        }
+
+        /// <summary>The query holding the selected scalar expression, when a measure can replace it.</summary>
+        private QueryNode ExtractMeasureTarget(DaxBaseNode node)
+        {
+            // A measure sees no variables and no row context of the place it is used in.
+            if (node == null || daxscilla.DaxEditMode != DaxEditMode.Query || node.Result.IsTable || node.EvaluationContext.HasActiveRowContext ||
+                node.FirstOfTypeBfs<VariableRefNode>() != null || node.GetFirstAncestor(n => n is EvaluateNode || n is MeasureDeclarationNode) == null)
+            {
+                return null;
+            }
+            return daxscilla.ParseInfo.SyntaxTree as QueryNode;
+        }
+
+        /// <summary>Defines the selected expression as a query measure (DEFINE MEASURE) and references it in its place.</summary>
+        public void ExtractMeasure()
+        {
+            DaxBaseNode node = SelectedExpression();
+            QueryNode queryNode = ExtractMeasureTarget(node);
+            if (queryNode == null)
+            {
+                return;
+            }
+            // The home table is the table of the first model column or measure used, else the first table.
+            Table table = new[] { node }.Concat(node.Descendants()).Select(n => (n as ColumnRefNode)?.Column?.TomColumn?.Table ?? (n as MeasureRefNode)?.Measure?.Table).FirstOrDefault(t => t != null) ?? daxscilla.Model.Tables.First();
+            string name = "Measure";
+            for (int i = 1; daxscilla.Model.Tables.Any(t => t.Measures.ContainsName(name)) || queryNode.MeasureDeclarations.Any(m => m.MeasureName.EqualsI(name)); i++)
+            {
+                name = "Measure " + i;
+            }
+            string expression = daxscilla.GetTextRange(node.FromChar, node.ToChar - node.FromChar + 1);
+            // Before the definition holding the selection, else before the first EVALUATE, where
+            // every definition of the query goes.
+            int at = node.GetFirstAncestor<MeasureDeclarationNode>()?.FromChar ?? queryNode.EvaluateStatements.First().FromChar;
+
+            daxscilla.BeginUndoAction();
+            daxscilla.ReplaceRange(node.FromChar, node.ToChar + 1, "[" + name + "]", true);
+            int use = node.FromChar + name.Length + 2;
+            int length = daxscilla.TextLength;
+            daxscilla.InsertText(at, (queryNode.HasDefineBlock ? "" : "DEFINE" + Environment.NewLine + "    ") + "MEASURE '" + table.Name + "'[" + name + "] = " + expression + Environment.NewLine + Environment.NewLine);
+            daxscilla.EndUndoAction();
+            daxscilla.GotoPosition(use + daxscilla.TextLength - length);
+        }
     }
 }
