@@ -49,19 +49,19 @@ namespace DaxscillaEditor.Tests
                 var editor = Open(host, false, 9, 9);
                 int changes = 0;
                 editor.RefactorManager.CanRefactorSelectionChanged += (s, e) => changes++;
-                editor.Position = 6;
+                editor.Position = 20;
                 Application.DoEvents();
                 Assert.Equal(1, changes);
                 Assert.Contains(EnabledItems(editor), i => i.Text == "Rename Variable");
 
                 editor.Press(Keys.Control | Keys.R);
-                Assert.Equal("VAR «_x»| = 1 RETURN «_x» + «_x»", Render(editor));
+                Assert.Equal("VAR «_x» = 1 RETURN «_x»| + «_x»", Render(editor));
                 editor.Press(Keys.Right);
                 editor.Type("y");
                 Assert.Equal("VAR _xy = 1 RETURN _xy + _xy", editor.Text);
                 editor.Press(Keys.Enter);
                 Assert.False(editor.IsRefactoring);
-                Assert.Equal("VAR _xy| = 1 RETURN _xy + _xy", Render(editor));
+                Assert.Equal("VAR _xy = 1 RETURN _xy| + _xy", Render(editor));
 
                 editor.WaitForParse();
                 editor.Press(Keys.Control | Keys.R);
@@ -120,13 +120,13 @@ namespace DaxscillaEditor.Tests
         [InlineData("VAR _x = 1 RETURN _x", false, 9, 9)]
         [InlineData("SUMX(Sales, Sales[Quantity] * 2)", false, 12, 31)]
         [InlineData("SUM(Sales[Quantity]) * 2 + 1", false, 0, 24, "Extract Variable")]
-        [InlineData("EVALUATE VAR _t = 2 RETURN ROW(\"a\", [Sales Amount] * _t)", true, 36, 55, "Extract Variable")]
+        [InlineData("EVALUATE VAR _t = 2 RETURN ROW(\"a\", [Sales Amount] * _t)", true, 36, 55, "Go To Definition", "Find All References", "Rename Variable", "Extract Variable")]
         public void CommandsAreOfferedOnlyWhereTheyApply(string text, bool query, int anchor, int caret, params string[] expected)
         {
             using (var host = new EditorHost(text))
             {
                 var editor = Open(host, query, anchor, caret);
-                var offered = EnabledItems(editor).Select(i => i.Text).Except(new[] { "Undo", "Cut", "Copy", "Delete", "Select All" });
+                var offered = EnabledItems(editor).Select(i => i.Text).Except(new[] { "Undo", "Redo", "Cut", "Copy", "Paste", "Delete", "Select All" });
                 Assert.Equal(expected, offered);
             }
         }

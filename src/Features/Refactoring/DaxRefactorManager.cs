@@ -255,6 +255,9 @@ namespace DaxscillaEditor.Features.Refactoring
             // The token type under the caret decides what kind of rename applies; the node alone
             // cannot tell a variable from an extension column.
             DaxToken daxToken = this.daxscilla.GetTextTokenNear(this.daxscilla.CurrentPosition);
+            // The token is the one before the caret, so the node is read where that token starts:
+            // a caret just after a name renames it too.
+            node = daxscilla.ParseInfo.GetNodeAtPos(daxToken.From) ?? node;
 
             if (daxToken.Type == DaxTokenType.TableOrVariable)
             {
@@ -621,15 +624,23 @@ namespace DaxscillaEditor.Features.Refactoring
         }
     
 
-        public bool CanGoToDefinition => DefinitionNode() != null;
-        public bool CanFindAllReferences => References()?.Count > 0;
+        public bool CanGoToDefinition => NodeAtCaret(DefinitionNode) != null;
+        public bool CanFindAllReferences => NodeAtCaret(References)?.Count > 0;
         public bool CanExtractVariable => ExtractVariableTarget(SelectedExpression()) != null;
         public bool CanExtractMeasure => ExtractMeasureTarget(SelectedExpression()) != null;
 
-        /// <summary>The declaration of the variable or query measure under the caret, or null.</summary>
-        private DaxBaseNode DefinitionNode()
+        /// <summary>What the lookup gives for the node after the caret, else for a node ending just before it.</summary>
+        private T NodeAtCaret<T>(Func<DaxBaseNode, T> lookup) where T : class
         {
-            switch (daxscilla.GetNodeAtCursor())
+            DaxBaseNode node = daxscilla.GetNodeAtCursor();
+            DaxBaseNode before = daxscilla.ParseInfo.GetNodeAtPos(daxscilla.CurrentPosition - 1);
+            return node == null ? null : lookup(node) ?? (before.ToChar == daxscilla.CurrentPosition - 1 ? lookup(before) : null);
+        }
+
+        /// <summary>The declaration of a variable or query measure reference, or null.</summary>
+        private DaxBaseNode DefinitionNode(DaxBaseNode node)
+        {
+            switch (node)
             {
                 case VariableRefNode variableRefNode:
                     return variableRefNode.Variable?.Expression.Parent as VariableDeclarationNode;
@@ -641,7 +652,7 @@ namespace DaxscillaEditor.Features.Refactoring
 
         public void GoToDefinition()
         {
-            DaxBaseNode declaration = DefinitionNode();
+            DaxBaseNode declaration = NodeAtCaret(DefinitionNode);
             if (declaration != null)
             {
                 // A variable's caret goes to its name; a query measure's to the start of its MEASURE.
@@ -649,10 +660,9 @@ namespace DaxscillaEditor.Features.Refactoring
             }
         }
 
-        /// <summary>The occurrences of the variable, measure or column under the caret, or null.</summary>
-        private List<Range> References()
+        /// <summary>The occurrences of the variable, measure or column of the node, or null.</summary>
+        private List<Range> References(DaxBaseNode node)
         {
-            DaxBaseNode node = daxscilla.GetNodeAtCursor();
             switch (node)
             {
                 case VariableDeclarationNode variableDeclarationNode:
@@ -684,7 +694,7 @@ namespace DaxscillaEditor.Features.Refactoring
         {
             daxscilla.IndicatorCurrent = Daxscilla.IndicatorHighlight;
             daxscilla.IndicatorClearRange(0, daxscilla.TextLength);
-            foreach (Range r in References() ?? new List<Range>())
+            foreach (Range r in NodeAtCaret(References) ?? new List<Range>())
             {
                 daxscilla.IndicatorFillRange(r.Start, r.End - r.Start);
             }
