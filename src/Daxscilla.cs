@@ -1436,9 +1436,19 @@ namespace DaxscillaEditor
         {
             return FormattingUtil.FormatDocument(this, FormattingOptions, shortFormat);
         }
+        /// <summary>
+        /// Formats the selected text as FormatDocument formats the whole; a selection with errors
+        /// is left unchanged.
+        /// </summary>
         public void FormatSelection(bool shortFormat)
         {
-
+            int start = SelectionStart, end = SelectionEnd;
+            var dax = GetTextRange(start, end - start);
+            var semanticAnalysis = GetSemanticAnalysis(dax, false);
+            if (start == end || semanticAnalysis.HasError)
+                return;
+            ReplaceRange(start, end, FormattingUtil.GetFormattedText(semanticAnalysis.SemanticTree, AstHelper.Tokenize(dax, DaxSettings.DaxLocale, true),
+                FormattingOptions, shortFormat ? FormattingUtil.ShortLinesMaxChars : FormattingUtil.LongLinesMaxChars));
         }
 
         public SemanticEngineFeatures SemanticEngineFeatures { get; private set; } = new SemanticEngineFeatures();

@@ -32,7 +32,7 @@ namespace DaxscillaEditor
         private const int TokenType = 348;
         private const int TokenDefine = 361;
         private const int TokenVar = 362;
-        private const int TokenMeasure = 372;
+        private const int TokenMeasure = 352;
         private const int TokenValue = 373;
         private const int TokenDateTimeConstant = 398;
         private const int TokenTableNameQuoted = 402;
@@ -94,7 +94,12 @@ namespace DaxscillaEditor
                 return definitions +
                        string.Join("\n\n",
                            query.EvaluateStatements.Select(es => "EVALUATE\n" +
-                           GetFormattedText(es.Expression, tokens, options, maxCharsPerLine, indentLevel: 1)));
+                           GetFormattedText(es.Expression, tokens, options, maxCharsPerLine, indentLevel: 1) +
+                           // ORDER BY and START AT follow the expression and keep their own line.
+                           (es.ToChar > es.Expression.ToChar
+                               ? "\n" + GetFormattedLine(tokens, options, DaxParserHelper.GetTokenIndexAtPos(tokens, es.Expression.ToChar, includeChannel1: false) + 1,
+                                   DaxParserHelper.GetTokenIndexAtPos(tokens, es.ToChar, includeChannel1: false), cursorPos: 0, newCursorPos: out _)
+                               : "")));
             }
             else if (node is DdlNode ddlNode)
             {
