@@ -246,8 +246,8 @@ namespace DaxscillaEditor.PopupControl
             // Inexact matching (non-first character)
             if (allowNonFirstLetter)
             {
-                // The search restarts from the count of word-start matches, which is an index into
-                // the filter, used here as a position in the display text.
+                // The whole filter is searched again from the start of the display text.
+                currentStringMatchIndex = 0;
                 foreach (var c in filterString)
                 {
                     int letterIndex = item.DisplayText.IndexOf(c.ToString(), currentStringMatchIndex, StringComparison.OrdinalIgnoreCase);

@@ -36,11 +36,16 @@ namespace Dax.Analyzer
             return result.ToString();
         }
 
-        /// <summary>The innermost node whose span holds the position; the root when none does.</summary>
+        /// <summary>
+        /// The innermost node whose span holds the position; the root when none does. A caret past
+        /// the end of a node (at the end of the text, after the name being typed) is on the last
+        /// non-empty node that ends right before it.
+        /// </summary>
         public static DaxBaseNode GetNodeAtPos(DaxBaseNode tree, int charPos)
         {
             var node = tree;
-            for (DaxBaseNode child; (child = node.children.FirstOrDefault(c => c.FromChar <= charPos && charPos <= c.ToChar)) != null;)
+            for (DaxBaseNode child; (child = node.children.FirstOrDefault(c => c.FromChar <= charPos && charPos <= c.ToChar)
+                ?? (charPos > node.ToChar ? node.children.LastOrDefault(c => c.FromChar <= c.ToChar && c.ToChar + 1 == charPos) : null)) != null;)
             {
                 node = child;
             }

@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Windows.Forms;
 using DaxscillaEditor;
+using Xunit;
+
+// Windows Forms under Mono is not safe across threads: the editor tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DaxscillaEditor.Tests
 {
