@@ -1205,7 +1205,7 @@ namespace DaxscillaEditor
                     if (urlPos >= 0)
                     {
                         SetStyling(urlPos, (int)DaxStyle.Comment);
-                        var space = token.Text.IndexOf(' ', urlPos);
+                        var space = token.Text.IndexOfAny(new[] { ' ', '\t', '\n' }, urlPos);
                         if (space == -1)
                         {
                             SetStyling(token.Text.Length - urlPos, (int)DaxStyle.Url);

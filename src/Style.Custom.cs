@@ -11,19 +11,21 @@ namespace DaxscillaEditor
     public static class ScintillaStyler
     {
         /// <summary>
-        /// Layers custom on top of baseTheme. Only the custom Default style seeds StyleClearAll;
-        /// the Default entry of baseTheme is never applied here, because the per-item loop skips
-        /// Style.Default.
+        /// Layers custom on top of baseTheme. The Default style that seeds StyleClearAll is the
+        /// base theme's with the custom Default's non-null members on top, since the per-item loop
+        /// skips Style.Default.
         /// </summary>
         public static void ApplyCustom(this ScintillaBase scintilla, ScintillaTheme baseTheme, ScintillaTheme custom)
         {
             scintilla.LockRefresh();
             // The Default style has to be set before StyleClearAll, since that call copies it into
             // every other style.
-            if (custom.ItemStyles.TryGetValue(Style.Default, out var baseStyle))
+            if (baseTheme.ItemStyles.TryGetValue(Style.Default, out var baseStyle))
                 InternalApplyStyle(scintilla, Style.Default, baseStyle);
             else
                 scintilla.StyleResetDefault();
+            if (custom.ItemStyles.TryGetValue(Style.Default, out var customStyle))
+                InternalApplyStyle(scintilla, Style.Default, customStyle);
 
             // Without this, styles left from a previous theme would survive wherever the new theme
             // has no entry.
@@ -74,6 +76,10 @@ namespace DaxscillaEditor
         {
             if (scintilla is Daxscilla dscintilla)
             {
+                // StyleClearAll copied Default's hotspot flag over the URL style set in Initialize;
+                // Ctrl+click on a URL needs it back.
+                dscintilla.Styles[(int)DaxStyle.Url].Hotspot = true;
+
                 if (dscintilla.AutoCompleteManager.Popup is PopupControl.AutoCompletePopup popup)
                 {
                     if (theme.AutoCompleteBackColor != null)

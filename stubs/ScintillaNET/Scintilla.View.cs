@@ -146,7 +146,7 @@ namespace ScintillaNET
         private float TextWidth(string s, int style) => s.Sum(c => CharWidth(c, style));
 
         /// <summary>The style a character is drawn in: its own, or a brace highlight style.</summary>
-        private int DrawStyle(int pos) => pos == braceA ? (braceBad ? Style.BraceBad : Style.BraceLight) : pos == braceB ? Style.BraceLight : styles[pos];
+        public int DrawStyle(int pos) => pos == braceA ? (braceBad ? Style.BraceBad : Style.BraceLight) : pos == braceB ? Style.BraceLight : styles[pos];
 
         /// <summary>X of each character boundary of the line (without its "\n"), from the text's left edge.</summary>
         private float[] Xs(int line)
