@@ -854,7 +854,7 @@ namespace DaxscillaEditor
                     if (node.Result.Columns.Count > 10)
                         description += $"\r\n... (+ {node.Result.Columns.Count - 10} more)";
                 }
-                else
+                else if (description == null)
                 {
                     description = "";
                 }
@@ -1043,7 +1043,10 @@ namespace DaxscillaEditor
             // Messages are cleared before this check, so turning parsing off also removes existing
             // markers at the next parse.
             if (!ParsingEnabled)
+            {
+                Invoke(new Action(ApplyIndicators));
                 return;
+            }
             var dax = (string)text;
             var result = GetSemanticAnalysis(dax, resolveDependencies: true);
             if (EditObject != null)

@@ -532,5 +532,27 @@ namespace ScintillaNET
             base.OnMouseUp(e);
             dragging = false;
         }
+
+        private Timer hoverTimer;
+
+        /// <summary>
+        /// Re-arms hover tracking: MouseHover is raised again once the pointer rests over the control for
+        /// the hover time. (Windows Forms under Mono raises it only once per entry and leaves this empty.)
+        /// </summary>
+        protected new void ResetMouseEventArgs()
+        {
+            if (hoverTimer == null)
+            {
+                hoverTimer = new Timer { Interval = SystemInformation.MouseHoverTime };
+                hoverTimer.Tick += (s, e) =>
+                {
+                    hoverTimer.Stop();
+                    if (!IsDisposed && ClientRectangle.Contains(PointToClient(MousePosition)))
+                        OnMouseHover(EventArgs.Empty);
+                };
+            }
+            hoverTimer.Stop();
+            hoverTimer.Start();
+        }
     }
 }
