@@ -854,7 +854,7 @@ namespace DaxscillaEditor
                     if (node.Result.Columns.Count > 10)
                         description += $"\r\n... (+ {node.Result.Columns.Count - 10} more)";
                 }
-                else
+                else if (description == null)
                 {
                     description = "";
                 }
@@ -1043,7 +1043,10 @@ namespace DaxscillaEditor
             // Messages are cleared before this check, so turning parsing off also removes existing
             // markers at the next parse.
             if (!ParsingEnabled)
+            {
+                Invoke(new Action(ApplyIndicators));
                 return;
+            }
             var dax = (string)text;
             var result = GetSemanticAnalysis(dax, resolveDependencies: true);
             if (EditObject != null)
@@ -1205,7 +1208,7 @@ namespace DaxscillaEditor
                     if (urlPos >= 0)
                     {
                         SetStyling(urlPos, (int)DaxStyle.Comment);
-                        var space = token.Text.IndexOf(' ', urlPos);
+                        var space = token.Text.IndexOfAny(new[] { ' ', '\t', '\n' }, urlPos);
                         if (space == -1)
                         {
                             SetStyling(token.Text.Length - urlPos, (int)DaxStyle.Url);
@@ -1436,9 +1439,19 @@ namespace DaxscillaEditor
         {
             return FormattingUtil.FormatDocument(this, FormattingOptions, shortFormat);
         }
+        /// <summary>
+        /// Formats the selected text as FormatDocument formats the whole; a selection with errors
+        /// is left unchanged.
+        /// </summary>
         public void FormatSelection(bool shortFormat)
         {
-
+            int start = SelectionStart, end = SelectionEnd;
+            var dax = GetTextRange(start, end - start);
+            var semanticAnalysis = GetSemanticAnalysis(dax, false);
+            if (start == end || semanticAnalysis.HasError)
+                return;
+            ReplaceRange(start, end, FormattingUtil.GetFormattedText(semanticAnalysis.SemanticTree, AstHelper.Tokenize(dax, DaxSettings.DaxLocale, true),
+                FormattingOptions, shortFormat ? FormattingUtil.ShortLinesMaxChars : FormattingUtil.LongLinesMaxChars));
         }
 
         public SemanticEngineFeatures SemanticEngineFeatures { get; private set; } = new SemanticEngineFeatures();
