@@ -622,7 +622,6 @@ namespace DaxscillaEditor.Features.Refactoring
                 }
             }
         }
-    
 
         public bool CanGoToDefinition => NodeAtCaret(DefinitionNode) != null;
         public bool CanFindAllReferences => NodeAtCaret(References)?.Count > 0;
