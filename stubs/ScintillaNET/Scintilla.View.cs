@@ -146,7 +146,7 @@ namespace ScintillaNET
         private float TextWidth(string s, int style) => s.Sum(c => CharWidth(c, style));
 
         /// <summary>The style a character is drawn in: its own, or a brace highlight style.</summary>
-        private int DrawStyle(int pos) => pos == braceA ? (braceBad ? Style.BraceBad : Style.BraceLight) : pos == braceB ? Style.BraceLight : styles[pos];
+        public int DrawStyle(int pos) => pos == braceA ? (braceBad ? Style.BraceBad : Style.BraceLight) : pos == braceB ? Style.BraceLight : styles[pos];
 
         /// <summary>X of each character boundary of the line (without its "\n"), from the text's left edge.</summary>
         private float[] Xs(int line)
@@ -531,6 +531,28 @@ namespace ScintillaNET
         {
             base.OnMouseUp(e);
             dragging = false;
+        }
+
+        private Timer hoverTimer;
+
+        /// <summary>
+        /// Re-arms hover tracking: MouseHover is raised again once the pointer rests over the control for
+        /// the hover time. (Windows Forms under Mono raises it only once per entry and leaves this empty.)
+        /// </summary>
+        protected new void ResetMouseEventArgs()
+        {
+            if (hoverTimer == null)
+            {
+                hoverTimer = new Timer { Interval = SystemInformation.MouseHoverTime };
+                hoverTimer.Tick += (s, e) =>
+                {
+                    hoverTimer.Stop();
+                    if (!IsDisposed && ClientRectangle.Contains(PointToClient(MousePosition)))
+                        OnMouseHover(EventArgs.Empty);
+                };
+            }
+            hoverTimer.Stop();
+            hoverTimer.Start();
         }
     }
 }
