@@ -11,6 +11,8 @@ namespace DaxscillaEditor.Tests
             var host = new EditorHost(text);
             host.Editor.FormattingOptions.UseTabs = false;
             host.Editor.FormattingOptions.IndentWidth = 4;
+            // The completion list opens in the background while typing; Enter would take its item.
+            host.Editor.CodeAssistSettings.ShowAutoComplete = false;
             return host;
         }
 
