@@ -583,7 +583,7 @@ namespace DaxscillaEditor.Features.Refactoring
                         {
                             // Inserts before EVALUATE, adding the DEFINE keyword only when the
                             // query has no define block yet.
-                            daxscilla.ReplaceRange(evaluateNode.FromChar, evaluateNode.FromChar, (queryNode.HasDefineBlock ? "" : "DEFINE" + Environment.NewLine + "    ") + "MEASURE '" + defineNode.Measure.Table.Name + "'[" + defineNode.Measure.Name + "] = " + defineNode.Measure.Expression + Environment.NewLine + Environment.NewLine, true);
+                            daxscilla.ReplaceRange(evaluateNode.FromChar, evaluateNode.FromChar, MeasureDefinition(!queryNode.HasDefineBlock, defineNode.Measure.Table.Name, defineNode.Measure.Name, defineNode.Measure.Expression), true);
                         }
                         else
                         {
@@ -593,7 +593,7 @@ namespace DaxscillaEditor.Features.Refactoring
 
                             if (parent != null)
                             {
-                                daxscilla.ReplaceRange(parent.FromChar, parent.FromChar, "MEASURE '" + defineNode.Measure.Table.Name + "'[" + defineNode.Measure.Name + "] = " + defineNode.Measure.Expression + Environment.NewLine + Environment.NewLine, true);
+                                daxscilla.ReplaceRange(parent.FromChar, parent.FromChar, MeasureDefinition(false, defineNode.Measure.Table.Name, defineNode.Measure.Name, defineNode.Measure.Expression), true);
                             }
                         }
                     }
@@ -775,6 +775,12 @@ namespace DaxscillaEditor.Features.Refactoring
             daxscilla.GotoPosition(use + daxscilla.TextLength - length);
         }
 
+        /// <summary>A query measure definition followed by a blank line, opening a DEFINE block when asked.</summary>
+        private static string MeasureDefinition(bool withDefine, string table, string name, string expression)
+        {
+            return (withDefine ? "DEFINE" + Environment.NewLine + "    " : "") + "MEASURE '" + table + "'[" + name + "] = " + expression + Environment.NewLine + Environment.NewLine;
+        }
+
         /// <summary>The query holding the selected scalar expression, when a measure can replace it.</summary>
         private QueryNode ExtractMeasureTarget(DaxBaseNode node)
         {
@@ -812,7 +818,7 @@ namespace DaxscillaEditor.Features.Refactoring
             daxscilla.ReplaceRange(node.FromChar, node.ToChar + 1, "[" + name + "]", true);
             int use = node.FromChar + name.Length + 2;
             int length = daxscilla.TextLength;
-            daxscilla.InsertText(at, (queryNode.HasDefineBlock ? "" : "DEFINE" + Environment.NewLine + "    ") + "MEASURE '" + table.Name + "'[" + name + "] = " + expression + Environment.NewLine + Environment.NewLine);
+            daxscilla.InsertText(at, MeasureDefinition(!queryNode.HasDefineBlock, table.Name, name, expression));
             daxscilla.EndUndoAction();
             daxscilla.GotoPosition(use + daxscilla.TextLength - length);
         }
