@@ -193,9 +193,6 @@ namespace ScintillaNET
             return ((i >= 0 ? i : ~i - 1) - firstVisible) * LineHeight;
         }
 
-        /// <summary>The character under the point.</summary>
-        public int CharPositionFromPoint(int x, int y) => PositionFromPoint(x, y, true, false);
-
         /// <summary>The character under the point, -1 when the point is not on text.</summary>
         public int CharPositionFromPointClose(int x, int y) => PositionFromPoint(x, y, true, true);
 
