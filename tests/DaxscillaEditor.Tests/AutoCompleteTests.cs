@@ -54,6 +54,21 @@ namespace DaxscillaEditor.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NotRecommendedFunctionsAreOfferedOnlyWhenTheSettingAllowsThem(bool show)
+        {
+            using (var host = new EditorHost("DIVIDE ( "))
+            {
+                host.Editor.CodeAssistSettings.ShowNotRecommendedFunctions = show;
+                host.Editor.Type("EA");
+                var names = Items(host.Editor, Open(host.Editor)).Select(i => i.DisplayText).ToList();
+                Assert.Equal(show, names.Contains("EARLIER"));
+                Assert.Equal(show, names.Contains("EARLIEST"));
+            }
+        }
+
         [Fact]
         public void CtrlSpaceOpensTheListAtAnEmptyLineAndEscapeClosesIt()
         {

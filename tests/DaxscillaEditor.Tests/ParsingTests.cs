@@ -55,6 +55,22 @@ namespace DaxscillaEditor.Tests
         }
 
         [Fact]
+        public void ANotRecommendedFunctionIsMarkedWithAWarningOverItsName()
+        {
+            const string text = "SUMX ( Sales, Sales[Quantity] - EARLIER ( Sales[Quantity] ) )";
+            using (var host = new EditorHost(text))
+            {
+                var editor = host.Editor;
+                editor.WaitForParse();
+                Assert.Empty(Marks(editor));
+                var warned = Enumerable.Range(0, text.Length).Where(i => editor.Indicators[Daxscilla.IndicatorWarning].ValueAt(i) != 0).ToArray();
+                Assert.Equal(Enumerable.Range(text.IndexOf("EARLIER"), "EARLIER".Length), warned);
+                var message = editor.ParseInfo.ParseMessages[editor.Indicators[Daxscilla.IndicatorWarning].ValueAt(warned[0]) - 1];
+                Assert.Equal((MessageType.Warning, "EARLIER is not recommended."), (message.Type, message.Message));
+            }
+        }
+
+        [Fact]
         public void RestingThePointerOnANameShowsItsType()
         {
             const string text = "FILTER ( Sales, [Sales Amount] > 1 )";

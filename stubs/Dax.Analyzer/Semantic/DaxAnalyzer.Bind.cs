@@ -234,6 +234,10 @@ namespace Dax.Analyzer
                     Error(node, $"Function {node.FunctionName} needs at least {min} argument(s), but {args.Count} were given.", node.FromChar, node.NameToChar);
                 else if (args.Count > max)
                     Error(args[max], $"Function {node.FunctionName} takes at most {max} argument(s), but {args.Count} were given.");
+                // The only warnings: a function the catalogue flags as not recommended or deprecated.
+                if (function.NotRecommended || function.Deprecated)
+                    messages.Add(new DaxMessage(MessageType.Warning, $"{function.Name} is {(function.Deprecated ? "deprecated" : "not recommended")}.",
+                        node.FromChar, node.NameToChar - node.FromChar + 1));
             }
             var iterator = -1;
             for (var i = 0; i < args.Count; i++)
