@@ -62,6 +62,8 @@ namespace DaxscillaEditor.Tests
             {
                 Assert.True(host.Editor.FormatDocument(shortFormat));
                 Assert.Equal(expected, host.Editor.Text);
+                // The caret was at the end of the text, and stays there.
+                Assert.Equal(expected.Length, host.Editor.Position);
             }
         }
 

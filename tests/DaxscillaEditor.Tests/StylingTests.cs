@@ -141,7 +141,7 @@ namespace DaxscillaEditor.Tests
         [InlineData("x & \"ab", DaxLexer.STRING, "ab")]
         public void UnterminatedNameOrStringRunsToTheEnd(string dax, int type, string text)
         {
-            var last = DaxLexer.Tokenize(dax, DaxLocale.USEnglish).Last();
+            var last = DaxLexer.Tokenize(dax, DaxLocale.USEnglish).Last(t => t.Type != DaxLexer.Eof);
             Assert.Equal(type, last.Type);
             Assert.Equal(text, last.Text);
             Assert.Equal(4, last.StartIndex);

@@ -41,7 +41,7 @@ namespace Dax.Analyzer
             this.text = text ?? "";
             this.resolver = resolver ?? TomOnlyDependencyResolver.Instance;
             tokens = AstHelper.Tokenize(this.text, locale ?? DaxLocale.USEnglish, false);
-            tokens.RemoveAll(t => t.Type == WS || t.IsComment());
+            tokens.RemoveAll(t => t.Type == WS || t.IsComment() || t.Type == Eof);
             measureNames.UnionWith(model?.Tables.SelectMany(t => t.Measures).Select(m => m.Name) ?? new string[0]);
             // The text's own definitions decide below whether [X] is a measure or a column.
             for (var i = 0; i + 1 < tokens.Count; i++)

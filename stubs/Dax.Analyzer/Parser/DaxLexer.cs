@@ -133,7 +133,8 @@ namespace Dax.Analyzer.Parser
         /// kept (whitespace, newlines included, on channel 1; comments on <see cref="COMMENTS"/>);
         /// TokenIndex is the list index and Line is 0-based. Strings, quoted and bracketed names and
         /// dt"..." constants span their delimiters while their Text is the unescaped content; an
-        /// unterminated one keeps its type (a name stops at a line break).
+        /// unterminated one keeps its type (a name stops at a line break). The list ends with an empty
+        /// <see cref="Eof"/> token at the end of the text, as a token stream does.
         /// </summary>
         public static List<IToken> Tokenize(string text, DaxLocale locale)
         {
@@ -240,6 +241,7 @@ namespace Dax.Analyzer.Parser
                     lineStart = start + k + 1;
                 }
             }
+            tokens.Add(new CommonToken(Eof, "<EOF>") { Line = line, Column = text.Length - lineStart, StartIndex = text.Length, StopIndex = text.Length - 1, TokenIndex = tokens.Count });
             return tokens;
         }
 

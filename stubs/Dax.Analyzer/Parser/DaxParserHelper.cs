@@ -196,9 +196,13 @@ namespace Dax.Analyzer.Parser
 
         private static int LastStop(IReadOnlyList<IToken> tokens) => tokens.Count == 0 ? -1 : tokens[tokens.Count - 1].StopIndex;
 
-        /// <summary>Binary search for the token whose span contains pos; -1 when none.</summary>
+        /// <summary>Binary search for the token whose span contains pos; -1 when none. The empty end-of-file token holds the end of the text.</summary>
         private static int IndexAt(IReadOnlyList<IToken> tokens, int pos)
         {
+            if (tokens.Count > 0 && tokens[tokens.Count - 1].Type == DaxLexer.Eof && pos == tokens[tokens.Count - 1].StartIndex)
+            {
+                return tokens.Count - 1;
+            }
             int lo = 0, hi = tokens.Count - 1;
             while (lo <= hi)
             {
