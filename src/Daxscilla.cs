@@ -246,7 +246,7 @@ namespace DaxscillaEditor
 
         private readonly Font daxFont = new Font("Consolas", 7);
         private readonly Font tooltipFont = new Font("Segoe UI", 8.25f, FontStyle.Regular);
-        private readonly Font tooltipFontBold = new Font(new Font("Segoe UI", 8.25f, FontStyle.Regular), FontStyle.Bold);
+        private readonly Font tooltipFontBold = new Font("Segoe UI", 8.25f, FontStyle.Bold);
 
         private Size tooltipSize;
         private void CurrentToolTip_Popup(object sender, PopupEventArgs e)
@@ -258,13 +258,11 @@ namespace DaxscillaEditor
         {
             e.DrawBackground();
             e.DrawBorder();
-            // A new font is created on every draw when the DAX font is not used; the title is
-            // drawn with a regular-weight font here, not the bold field.
-            Font tooltipFontToUse = currentTooltipUseDaxFont ? daxFont : new Font("Segoe UI", 8.25f, FontStyle.Regular);
-            Font tooltipFontBold = new Font("Segoe UI", 8.25f, FontStyle.Regular);
+            // The title is drawn with the regular-weight font, not the bold field.
+            Font tooltipFontToUse = currentTooltipUseDaxFont ? daxFont : tooltipFont;
             string text = currentToolTip.ToolTipTitle;
             Point location = new Point(e.Bounds.X, e.Bounds.Y + 2);
-            TextRenderer.DrawText(e.Graphics, text, tooltipFontBold, location, TooltipTitleColor);
+            TextRenderer.DrawText(e.Graphics, text, tooltipFont, location, TooltipTitleColor);
             // The body starts just under the title line; with NoClipping the 10 pixel height does
             // not cut the text off.
             var bounds = new Rectangle(e.Bounds.X, e.Bounds.Y + e.Font.Height + 2, e.Bounds.Width - 2, 10);
@@ -985,6 +983,8 @@ namespace DaxscillaEditor
             // A zero delay makes this parse start at once; TokenizeAndParse then restores the 500
             // ms default.
             parseDelay = 0;
+            // The text is parsed again even when unchanged, since the model or edit object may have changed.
+            lastParsedText = null;
             TokenizeAndParse();
         }
 
@@ -1041,13 +1041,16 @@ namespace DaxscillaEditor
                 return;
             if (IsDisposed)
                 return;
-            // Clear all our lists
-            ParseInfo.ParseMessages.Clear();
-            // Messages are cleared before this check, so turning parsing off also removes existing
+            // Messages are cleared on the UI thread, so turning parsing off also removes existing
             // markers at the next parse.
             if (!ParsingEnabled)
             {
-                Invoke(new Action(ApplyIndicators));
+                Invoke(new Action(() =>
+                {
+                    // Clear all our lists
+                    ParseInfo.ParseMessages.Clear();
+                    ApplyIndicators();
+                }));
                 return;
             }
             var dax = (string)text;
@@ -1063,17 +1066,19 @@ namespace DaxscillaEditor
                 else if (!EditObject.ExpectsTable)
                     result.ExpectScalarIfNoOtherErrors(dax);
             }
-            this.ParseInfo.SyntaxTree = result.SemanticTree;
-            // Binding and TOM element references are complete
-            this.ParseInfo.ParsingCompleted = true;
             // Invoke blocks the worker until the UI thread has applied the results; the disposed
-            // check is repeated there because the control may close meanwhile.
+            // check is repeated there because the control may close meanwhile, and results for a
+            // text edited meanwhile are dropped, since the newer text has a parse of its own.
             Invoke(new Action(() =>
             {
-                if (this.IsDisposed)
+                if (this.IsDisposed || dax != Text)
                 {
                     return;
                 }
+                this.ParseInfo.SyntaxTree = result.SemanticTree;
+                // Binding and TOM element references are complete
+                this.ParseInfo.ParsingCompleted = true;
+                ParseInfo.ParseMessages.Clear();
                 CurrentNode = GetNodeAtCursor();
                 RefactorManager.DoRefactorCheck();
                 // Errors are added before warnings so that they take precedence where they overlap
@@ -1474,6 +1479,15 @@ namespace DaxscillaEditor
         {
             // Cancelling stops a pending delayed parse from running against the disposed control.
             parsingCts?.Cancel();
+            if (disposing)
+            {
+                currentToolTip.Dispose();
+                daxFont.Dispose();
+                tooltipFont.Dispose();
+                tooltipFontBold.Dispose();
+                parsingCts?.Dispose();
+                parsingCts = null;
+            }
             base.Dispose(disposing);
         }
 
@@ -1517,8 +1531,7 @@ namespace DaxscillaEditor
         private string lastParsedText;
         /// <summary>
         /// Parsing starts after parseDelay and is cancelled and restarted on each edit; while a
-        /// previous parse is still running after a 100 ms wait no new parse starts, though
-        /// lastParsedText is already updated.
+        /// previous parse is still running after a 100 ms wait the new parse starts once it ends.
         /// </summary>
         private void TokenizeAndParse()
         {
@@ -1539,6 +1552,7 @@ namespace DaxscillaEditor
                 }
                 if (asyncParsingTask != null && asyncParsingTask.Status == TaskStatus.Running)
                 {
+                    asyncParsingTask = asyncParsingTask.ContinueWith(AsyncParsing, Text, parsingCts.Token);
                     return;
                 }
 

@@ -55,6 +55,26 @@ namespace DaxscillaEditor.Tests
         }
 
         [Fact]
+        public void AnEditWhileAParseWaitsToBeAppliedIsParsedAndTheOlderResultsAreDropped()
+        {
+            using (var host = new EditorHost("SUM ( Sales[Qantity] )"))
+            {
+                var editor = host.Editor;
+                editor.Position = editor.Text.IndexOf("Q") + 1;
+                editor.Type("u");
+                // Without pumping, the parse of the mended name runs and then waits for the UI thread.
+                System.Threading.Thread.Sleep(1500);
+                // Each parse applied after the next edit must be that of the newest text.
+                var applied = new System.Collections.Generic.List<string>();
+                editor.ParsingComplete += (s, e) => applied.Add(string.Join("|", editor.ParseInfo.ParseMessages.Select(m => m.Message)));
+                const string message = "Cannot find column [Quxantity] in table 'Sales'.";
+                editor.Type("x");
+                TestEditor.Pump(() => applied.Contains(message));
+                Assert.Equal(new[] { message }, applied);
+            }
+        }
+
+        [Fact]
         public void ANotRecommendedFunctionIsMarkedWithAWarningOverItsName()
         {
             const string text = "SUMX ( Sales, Sales[Quantity] - EARLIER ( Sales[Quantity] ) )";
