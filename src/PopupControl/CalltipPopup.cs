@@ -196,10 +196,12 @@ namespace DaxscillaEditor.PopupControl
             //---------------------------------------------------------------------
             // Context transition and iterator tags
             //---------------------------------------------------------------------
+            // The tags stand side by side, each starting where the width of the one before ends.
+            var tagLeft = pnlFlipButtonsWidth + padding;
             if (currentCalltipInfo.ContextTransitionTag)
             {
                 var contextTransitionTagBounds = new Rectangle(
-                        pnlFlipButtonsWidth + padding,
+                        tagLeft,
                         tooltipFont.Height + tagPadding,
                         (int)(CONTEXT_TRANSITION_TAG_WIDTH * scale.Width) - tagCornerRadius,
                         tagHeight
@@ -207,12 +209,13 @@ namespace DaxscillaEditor.PopupControl
                 e.Graphics.FillRoundedRectangle(contextTransitionTagBrush, contextTransitionTagBounds, tagPadding);
                 TextRenderer.DrawText(e.Graphics, "CONTEXT TRANSITION", tagFont,
                     new Point(contextTransitionTagBounds.Left, contextTransitionTagBounds.Top), Color.White);
+                tagLeft += (int)(CONTEXT_TRANSITION_TAG_WIDTH * scale.Width);
             }
 
             if (syntaxAlternative.IteratorTag)
             {
                 var iteratorTagBounds = new Rectangle(
-                        pnlFlipButtonsWidth + padding,
+                        tagLeft,
                         tooltipFont.Height + tagPadding,
                         (int)(ITERATOR_TAG_WIDTH * scale.Width) - tagCornerRadius,
                         tagHeight
@@ -220,12 +223,13 @@ namespace DaxscillaEditor.PopupControl
                 e.Graphics.FillRoundedRectangle(iteratorTagBrush, iteratorTagBounds, tagPadding);
                 TextRenderer.DrawText(e.Graphics, "ITERATOR", tagFont,
                     new Point(iteratorTagBounds.Left, iteratorTagBounds.Top), Color.White);
+                tagLeft += (int)(ITERATOR_TAG_WIDTH * scale.Width);
             }
 
             if (syntaxAlternative.RowContextTag)
             {
                 var rowContextTagBounds = new Rectangle(
-                        pnlFlipButtonsWidth + padding,
+                        tagLeft,
                         tooltipFont.Height + tagPadding,
                         (int)(ROW_CONTEXT_TAG_WIDTH * scale.Width) - tagCornerRadius,
                         tagHeight
@@ -498,6 +502,17 @@ namespace DaxscillaEditor.PopupControl
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                // The popup window holds this control and disposes it in turn; that inner call
+                // must not dispose the window again.
+                if (!popup.Disposing)
+                    popup.Dispose();
+                contextTransitionTagBrush.Dispose();
+                iteratorTagBrush.Dispose();
+                notRecommendedTagBrush.Dispose();
+                rowContextTagBrush.Dispose();
             }
             base.Dispose(disposing);
         }

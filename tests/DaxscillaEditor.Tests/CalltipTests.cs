@@ -1,6 +1,8 @@
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Dax.Analyzer.Util;
 using DaxscillaEditor.Configuration;
 using DaxscillaEditor.Features.Calltips;
 using Xunit;
@@ -103,6 +105,44 @@ namespace DaxscillaEditor.Tests
                 var labels = flipPanel.Controls.OfType<Label>().ToList();
                 Mouse(labels.Single(l => l.Text == "▲"), "OnMouseUp");
                 Assert.Equal("2 of 2", labels.Single(l => l.Text.Contains(" of ")).Text);
+            }
+        }
+
+        [Fact]
+        public void TheTagsOfATipStandSideBySide()
+        {
+            using (var host = new EditorHost())
+            {
+                var editor = host.Editor;
+                editor.Type("CALCULATE(");
+                // Under the context transition tag, a parameter that is both an iterator and a row context.
+                editor.CalltipInfo.Parameter = new ParameterMetadata { Name = "Expression", Description = "", Iterator = true, RowContext = true };
+                editor.CalltipManager.ShowCalltip();
+                var popup = editor.CalltipManager.Popup;
+                using (var bitmap = new Bitmap(popup.Width, popup.Height))
+                {
+                    popup.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                    // Each row read left to right as the runs of tag colour it crosses: G the green of
+                    // the context transition and row context tags, P the purple of the iterator tag.
+                    var green = ColorTranslator.FromHtml("#42B273").ToArgb();
+                    var purple = ColorTranslator.FromHtml("#B24281").ToArgb();
+                    var rows = Enumerable.Range(0, bitmap.Height).Select(y => string.Concat(Enumerable.Range(0, bitmap.Width)
+                        .Select(x => bitmap.GetPixel(x, y).ToArgb()).Select(c => c == green ? "G" : c == purple ? "P" : "")));
+                    Assert.Contains("GPG", rows.Select(r => string.Concat(r.Where((c, i) => i == 0 || r[i - 1] != c))));
+                }
+            }
+        }
+
+        [Fact]
+        public void OnTheRowsOfADataTableTheTipShowsTheOneColumnPairBeforeThem()
+        {
+            const string text = "DATATABLE(\"A\", STRING, {{\"x\"}, {\"y\"}})";
+            using (var host = new EditorHost(text))
+            {
+                host.Editor.WaitForParse();
+                var info = CalltipDeterminer.GetCalltip(host.Editor.Tokens, text.IndexOf('{') + 1, false);
+                Assert.Equal("DATATABLE ( ColumnName , DataType , ... , Data)", info.Syntax);
+                Assert.Equal("Data", Highlighted(info));
             }
         }
 

@@ -302,7 +302,7 @@ namespace DaxscillaEditor.Features.Calltips
             // FirstIndexOf returns -1 when no bracket argument exists, which keeps the column-pair
             // layout.
             if (rowCountIndex >= 0 && request.CurrentParamIndex >= rowCountIndex)
-                return GetCalltipUsingParameterGroups(function, 1, rowCountIndex, 0);
+                return GetCalltipUsingParameterGroups(function, 1, request.CurrentParamIndex, rowCountIndex);
             return info;
         }
 

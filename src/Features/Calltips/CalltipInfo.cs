@@ -133,10 +133,10 @@ namespace DaxscillaEditor.Features.Calltips
                             function.Parameters.Take(highlightParameterIndex)
                                 .Select(p => p.Name.Length + 3 + (p.Optional ? 2 : 0)).Sum();
 
-            // The end is exclusive here, unlike the name case: from + name length, plus 2 when
-            // bracketed.
+            // The end is inclusive, as in the name case: from + name length, plus 2 when
+            // bracketed, less 1.
             HighlightUntil = HighlightFrom + function.Parameters[highlightParameterIndex].Name.Length +
-                             (function.Parameters[highlightParameterIndex].Optional ? 2 : 0);
+                             (function.Parameters[highlightParameterIndex].Optional ? 2 : 0) - 1;
         }
 
         /// <summary>
@@ -309,9 +309,8 @@ namespace DaxscillaEditor.Features.Calltips
                 if (skippedParamIndex == i)
                     continue;
 
-                // The separator test uses the original index i, not the emitted count, so skipping
-                // index 0 still puts " , " before the next parameter.
-                if (i > 0) syntax += " , ";
+                // The first parameter written takes no separator: index 1 when index 0 is skipped.
+                if (i > (skippedParamIndex == 0 ? 1 : 0)) syntax += " , ";
                 if (i == optionalParamIndex) from = syntax.Length;
                 syntax += i == optionalParamIndex ? "[" + Function.Parameters[i].Name + "]" : Function.Parameters[i].Name;
                 // This end is inclusive: it points at the closing bracket.

@@ -46,9 +46,7 @@ namespace DaxscillaEditor.Features.Calltips
 
         public void HandleKeyDown(KeyEventArgs e)
         {
-            // This is a flag test on a key code rather than an equality check. Any key code that
-            // shares bits with Left or Right passes as well.
-            cursorMovedWithKeyboard = e.KeyCode.HasFlag(Keys.Left) || e.KeyCode.HasFlag(Keys.Right);
+            cursorMovedWithKeyboard = e.KeyCode == Keys.Left || e.KeyCode == Keys.Right;
         }
 
         public void HandleCharAdded()
