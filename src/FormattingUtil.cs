@@ -133,7 +133,8 @@ namespace DaxscillaEditor
                 List<string> paramsText;
                 // The first n arguments stay one per line, and the remaining ones are joined in
                 // pairs, such as name and expression or condition and result. If the argument
-                // count after n is odd, the last unpaired argument is dropped from paramsText.
+                // count after n is odd, the last unpaired argument, such as the else value of
+                // SWITCH, stays a single item.
                 void parseIgnoreSecondParams(int n)
                 {
                     paramsText = new List<string>(rawParams.Take(n));
@@ -153,6 +154,7 @@ namespace DaxscillaEditor
                             paramsText.Add(rawParams[i] + ", " + rawParams[i + 1].Substring(nextLevelIndentLength));
                         }
                     }
+                    if (rawParams.Count > n && (rawParams.Count - n) % 2 == 1) { paramsText.Add(rawParams[rawParams.Count - 1]); }
                 }
 
                 switch (funcNode.FunctionToken)
@@ -507,7 +509,7 @@ namespace DaxscillaEditor
         }
         public static string GetRef(this Microsoft.AnalysisServices.Tabular.Column column, IDaxFormattingOptions formattingOptions)
         {
-            return GetTableRef(column.Table.Name, formattingOptions.AlwaysQuoteTables) + "[" + column.Name + "]";
+            return GetTableRef(column.Table.Name, formattingOptions.AlwaysQuoteTables) + "[" + column.Name.Replace("]", "]]") + "]";
         }
         public static string GetDisplayRef(this Microsoft.AnalysisServices.Tabular.Column column, IDaxFormattingOptions formattingOptions)
         {
@@ -523,7 +525,7 @@ namespace DaxscillaEditor
             // An empty name yields empty quotes rather than an empty reference.
             if (string.IsNullOrEmpty(unquotedTableName)) { return "''"; } 
 
-            var quotedTref = "'" + unquotedTableName + "'";
+            var quotedTref = "'" + unquotedTableName.Replace("'", "''") + "'";
 
             if (alwaysQuote) { return quotedTref; }
 
@@ -608,7 +610,9 @@ namespace DaxscillaEditor
                             }
                             if (addNLBeforeClose)
                             {
-                                editor.ReplaceRange(penUltimateToken.StartIndex, penUltimateToken.StartIndex, "\n", false);
+                                // The newline after the opener has moved the closer one character on.
+                                var closerPos = penUltimateToken.StartIndex + (addNLAfterOpen ? 1 : 0);
+                                editor.ReplaceRange(closerPos, closerPos, "\n", false);
                                 lastLine++;
                             }
                             // The brackets are re-lexed so the line-based token lookups below see
@@ -800,11 +804,11 @@ namespace DaxscillaEditor
                     var tableRef = editor.Model.Tables.Find(tableRefToken.Text);
 
                     // ignore the refs that expect a data type
-                    if (DaxParserHelper.IsMaybeTableRef(prevToken) && tableRef != null &&
+                    if (DaxParserHelper.IsMaybeTableRef(tableRefToken) && tableRef != null &&
                         !(DaxParserHelper.IsKeyword(prevToken) && CurrentFunctionExpectsDataType(prevToken, orgTokens)))
                     {
                         // A quoted reference stays quoted even when quotes are not required.
-                        var formattedTableRef = tableRefToken.Type == TokenTableNameQuoted ? "'" + tableRef.Name + "'" : tableRef.GetRef(formattingOptions);
+                        var formattedTableRef = tableRefToken.Type == TokenTableNameQuoted ? GetTableRef(tableRef.Name, true) : tableRef.GetRef(formattingOptions);
                         editor.ReplaceRange(tableRefToken.StartIndex, tableRefToken.StopIndex + 1, formattedTableRef);
                         return;
                     }
@@ -843,7 +847,7 @@ namespace DaxscillaEditor
                         var tableRef = editor.Model.Tables.Find(prevToken.Text);
                         if (tableRef != null)
                         {
-                            var formattedTableRef = prevToken.Type == TokenTableNameQuoted ? "'" + tableRef.Name + "'" : tableRef.GetRef(formattingOptions);
+                            var formattedTableRef = prevToken.Type == TokenTableNameQuoted ? GetTableRef(tableRef.Name, true) : tableRef.GetRef(formattingOptions);
 
                             var correctColumn = tableRef.Columns.Find(cursorToken.Text);
                             if (correctColumn != null)
@@ -851,7 +855,7 @@ namespace DaxscillaEditor
                                 if (autoFormatSettings.CorrectObjectCasing)
                                 {
                                     editor.ReplaceRange(prevToken.StartIndex, cursorToken.StopIndex + 1,
-                                                       formattedTableRef + "[" + correctColumn.Name + "]");
+                                                       formattedTableRef + "[" + correctColumn.Name.Replace("]", "]]") + "]");
                                 }
                             }
                             else
@@ -862,7 +866,7 @@ namespace DaxscillaEditor
                                     if (autoFormatSettings.CorrectObjectCasing)
                                     {
                                         editor.ReplaceRange(prevToken.StartIndex, cursorToken.StopIndex + 1,
-                                                           (autoFormatSettings.FixQualifiers ? "" : formattedTableRef) + "[" + correctMeasure.Name + "]");
+                                                           (autoFormatSettings.FixQualifiers ? "" : formattedTableRef) + "[" + correctMeasure.Name.Replace("]", "]]") + "]");
                                     }
                                     else if (autoFormatSettings.FixQualifiers)
                                     {
@@ -891,7 +895,7 @@ namespace DaxscillaEditor
                             if (autoFormatSettings.CorrectObjectCasing)
                             {
                                 editor.ReplaceRange(cursorToken.StartIndex, cursorToken.StopIndex + 1,
-                                                    (autoFormatSettings.FixQualifiers ? tableRef.GetRef(formattingOptions) : "") + "[" + correctColumn.Name + "]");
+                                                    (autoFormatSettings.FixQualifiers ? tableRef.GetRef(formattingOptions) : "") + "[" + correctColumn.Name.Replace("]", "]]") + "]");
                             }
                             else if (autoFormatSettings.FixQualifiers)
                             {
@@ -907,7 +911,7 @@ namespace DaxscillaEditor
                                 if (correctMeasure != null)
                                 {
                                     editor.ReplaceRange(cursorToken.StartIndex, cursorToken.StopIndex + 1,
-                                                        "[" + correctMeasure.Name + "]");
+                                                        "[" + correctMeasure.Name.Replace("]", "]]") + "]");
                                     return;
                                 }
                             }

@@ -68,6 +68,16 @@ namespace DaxscillaEditor.Tests
         }
 
         [Fact]
+        public void FormatDocumentKeepsTheElseValueOfSwitch()
+        {
+            using (var host = Host("SWITCH([Sales Amount],1,\"One\",\"Other\")"))
+            {
+                Assert.True(host.Editor.FormatDocument(false));
+                Assert.Equal("SWITCH( [Sales Amount], 1, \"One\", \"Other\" )", host.Editor.Text);
+            }
+        }
+
+        [Fact]
         public void FormatSelectionChangesOnlyTheSelectedLine()
         {
             using (var host = Host("ROUND(1.5,2)\n+ROUND(2.5,3)"))
@@ -175,6 +185,16 @@ namespace DaxscillaEditor.Tests
                 host.Editor.Type("VAR x =\n");
                 Assert.Equal("VAR x =\n    ", host.Editor.Text);
                 Assert.Equal(host.Editor.Text.Length, host.Editor.Position);
+            }
+        }
+
+        [Fact]
+        public void TypedCloserPutsOpenerAndCloserOnTheirOwnLines()
+        {
+            using (var host = Host("ROUND(1.5,\n22"))
+            {
+                host.Editor.Type(")");
+                Assert.Equal("ROUND (\n    1.5,\n    22\n)", host.Editor.Text);
             }
         }
 
