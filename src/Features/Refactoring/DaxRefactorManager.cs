@@ -140,9 +140,11 @@ namespace DaxscillaEditor.Features.Refactoring
             int index = refactorRanges.FirstIndexOf(r => e.Position >= r.Start && e.Position <= r.End);
             int len = e.Text.Length;
 
-            for (int i = index; i < refactorRanges.Count; i++)
+            for (int i = Math.Max(index, 0); i < refactorRanges.Count; i++)
             {
                 Range r = refactorRanges[i];
+                // With the edit outside every range, a range before it stays where it is.
+                if (r.End < e.Position) continue;
 
                 // The range holding the deletion only shrinks at its end; every later range shifts
                 // left by the deleted length. Ranges must stay sorted by position for this to
@@ -198,9 +200,11 @@ namespace DaxscillaEditor.Features.Refactoring
             int index = refactorRanges.FirstIndexOf(r => e.Position >= r.Start && e.Position <= r.End);
             int len = e.Text.Length;
 
-            for (int i = index; i < refactorRanges.Count; i++)
+            for (int i = Math.Max(index, 0); i < refactorRanges.Count; i++)
             {
                 Range r = refactorRanges[i];
+                // With the edit outside every range, a range before it stays where it is.
+                if (r.End < e.Position) continue;
 
                 // The range holding the insertion grows at its end, and every later range moves
                 // right by the inserted length. Example: ranges [10,13] and [20,23], typing one
