@@ -97,8 +97,7 @@ namespace DaxscillaEditor.PopupControl
                     // Allow selecting items by their filter text
                     else if (item.DisplayText.StartsWith(filterString, StringComparison.OrdinalIgnoreCase))
                     {
-                        // Usage score is taken here even when preselectFromUsage is false.
-                        int score = GetItemScore(item);
+                        int score = preselectFromUsage ? GetItemScore(item) : 0;
 
                         if (item.Priority < minPriority)
                         {
@@ -213,7 +212,7 @@ namespace DaxscillaEditor.PopupControl
 
         /// <summary>
         /// Matches filter letters in order against word starts, so "br" finds "Bike_Repair". With
-        /// allowNonFirstLetter, unmatched letters may then fall anywhere after the last match.
+        /// allowNonFirstLetter, the letters may otherwise fall anywhere, each after the one before.
         /// </summary>
         private static FilterMatchDetails GetHighlightRangeIncrementalSearch(AutoCompleteItem item, string filterString, bool allowNonFirstLetter)
         {
@@ -246,8 +245,10 @@ namespace DaxscillaEditor.PopupControl
             // Inexact matching (non-first character)
             if (allowNonFirstLetter)
             {
-                // The whole filter is searched again from the start of the display text.
+                // The whole filter is searched again from the start of the display text, and the
+                // first hit is where that search finds the first letter.
                 currentStringMatchIndex = 0;
+                firstLetter = -1;
                 foreach (var c in filterString)
                 {
                     int letterIndex = item.DisplayText.IndexOf(c.ToString(), currentStringMatchIndex, StringComparison.OrdinalIgnoreCase);

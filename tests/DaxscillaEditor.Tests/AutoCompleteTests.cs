@@ -111,6 +111,19 @@ namespace DaxscillaEditor.Tests
         }
 
         [Fact]
+        public void ItemsMatchedByLettersInsideWordsSortByWhereTheirFirstLetterIsFound()
+        {
+            using (var host = new EditorHost("DIVIDE ( "))
+            {
+                // "at" is found from the "a" of "Sales" (2) and from the "a" of "Total" (4); the
+                // word start "Amount" (7) does not decide the place.
+                host.Editor.Type("at");
+                Assert.Equal(new[] { "[Sales Amount]", "[Total Quantity]" }, Items(host.Editor, Open(host.Editor))
+                    .Where(i => i.ItemType == AutoCompleteItemType.Measure).Select(i => i.DisplayText));
+            }
+        }
+
+        [Fact]
         public void AVariableDeclaredAboveIsOfferedAndOneDeclaredBelowIsNot()
         {
             const string above = "VAR Alpha = 1\nVAR Beta = ";
