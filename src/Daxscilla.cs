@@ -9,7 +9,6 @@ using DaxscillaEditor.Contracts;
 using DaxscillaEditor.Features.AutoBrace;
 using DaxscillaEditor.Features.AutoComplete;
 using DaxscillaEditor.Features.Calltips;
-using DaxscillaEditor.Features.Formatting;
 using DaxscillaEditor.Features.Refactoring;
 using DaxscillaEditor.PopupControl;
 using DaxscillaEditor.Utilities;
@@ -157,7 +156,6 @@ namespace DaxscillaEditor
 
 
 
-        // STATE
         public override string Text
         {
             // Assigning Text first ends any rename in progress and hides popups, so no refactor or
@@ -287,8 +285,8 @@ namespace DaxscillaEditor
         }
 
         /// <summary>
-        /// Walks outward from the position while the style stays 8, taking the run of characters
-        /// with that style as the URL; returns null when no bound is found.
+        /// Walks outward from the position while the style stays DaxStyle.Url, taking the run of
+        /// characters with that style as the URL; returns null when no bound is found.
         /// </summary>
         private string GetUrlFromPosition(int position)
         {
@@ -298,7 +296,7 @@ namespace DaxscillaEditor
             // still gets an end.
             for (int i = position; i <= this.Text.Length; i++)
             {
-                if (i == this.Text.Length || GetStyleAt(i) != 8)
+                if (i == this.Text.Length || GetStyleAt(i) != (int)DaxStyle.Url)
                 {
                     end = i - 1;
                     break;
@@ -308,7 +306,7 @@ namespace DaxscillaEditor
             {
                 // At index 0 start becomes 1, so a URL beginning at the very first character loses
                 // its first character.
-                if (GetStyleAt(i) != 8 || i == 0)
+                if (GetStyleAt(i) != (int)DaxStyle.Url || i == 0)
                 {
                     start = i + 1;
                     break;
@@ -355,8 +353,7 @@ namespace DaxscillaEditor
         {
             // Only margin 2 toggles folding; the fold shows "..." in place of the hidden lines.
             if (e.Margin != 2) return;
-            int num = LineFromPosition(e.Position);
-            Lines[num].ToggleFoldShowText("...");
+            Lines[LineFromPosition(e.Position)].ToggleFoldShowText("...");
         }
 
         protected override void OnKeyPress(KeyPressEventArgs e)
@@ -521,23 +518,23 @@ namespace DaxscillaEditor
 
         private void DoBraceMatching()
         {
-            var (pos1, pos2) = GetBraces();
+            var (bracePos, braceOpposite) = GetBraces();
             //Need to highlight the braces or clear them
-            if (pos1 == -1 && pos2 == -1)
+            if (bracePos == -1 && braceOpposite == -1)
             {
                 BraceHighlight(-1, -1);
                 HighlightGuide = 0;
                 return;
             }
-            if (pos1 != -1 && pos2 != -1)
+            if (bracePos != -1 && braceOpposite != -1)
             {
-                BraceHighlight(pos1, pos2);
-                HighlightGuide = GetColumn(pos1);
+                BraceHighlight(bracePos, braceOpposite);
+                HighlightGuide = GetColumn(bracePos);
                 return;
             }
-            if (pos1 != -1)
+            if (bracePos != -1)
             {
-                BraceBadLight(pos1);
+                BraceBadLight(bracePos);
                 HighlightGuide = 0;
                 return;
             }
@@ -787,7 +784,7 @@ namespace DaxscillaEditor
         /// the tooltip; ResetTooltips clears all of it when another kind is shown.
         /// </summary>
         private int lastMessageHover = 0;
-        private int lastStaticCalltipToken = -1;
+        private int lastStaticCalltipTokenType = -1;
         private int lastStaticCalltipTokenIndex = -1;
         private int lastUrlHover;
 
@@ -795,7 +792,7 @@ namespace DaxscillaEditor
         {
             lastMessageHover = 0;
             lastUrlHover = 0;
-            this.lastStaticCalltipToken = -1;
+            this.lastStaticCalltipTokenType = -1;
             this.lastStaticCalltipTokenIndex = -1;
         }
 
@@ -907,7 +904,7 @@ namespace DaxscillaEditor
             }
             var token = Tokens[index];
             // Still hovering the same token: report it as shown so the existing tooltip stays.
-            if (index == lastStaticCalltipTokenIndex && token.Type == lastStaticCalltipToken)
+            if (index == lastStaticCalltipTokenIndex && token.Type == lastStaticCalltipTokenType)
             {
                 return true;
             }
@@ -920,7 +917,7 @@ namespace DaxscillaEditor
             // finishes is not retried until the pointer moves to another token.
             ResetTooltips();
             lastStaticCalltipTokenIndex = index;
-            lastStaticCalltipToken = token.Type;
+            lastStaticCalltipTokenType = token.Type;
             if (!this.IsParsingComplete)
                 return false;
             var node = ParseInfo.GetNodeAtPos(charPos);
@@ -945,27 +942,27 @@ namespace DaxscillaEditor
             var isWarning = false;
             // Errors take precedence; the warning indicator is read only when no error covers the
             // character.
-            var mode = Indicators[IndicatorError].ValueAt(charPos);
-            if (mode == 0)
+            var messageNumber = Indicators[IndicatorError].ValueAt(charPos);
+            if (messageNumber == 0)
             {
-                mode = Indicators[IndicatorWarning].ValueAt(charPos);
+                messageNumber = Indicators[IndicatorWarning].ValueAt(charPos);
                 isWarning = true;
             }
             // Same message as last time: true keeps the current tooltip, false lets other tooltips
             // be tried when neither indicator covers the character.
-            if (mode == lastMessageHover)
+            if (messageNumber == lastMessageHover)
             {
-                return mode != 0;
+                return messageNumber != 0;
             }
             ResetTooltips();
 
-            this.lastMessageHover = mode;
+            this.lastMessageHover = messageNumber;
 
             // Indicator values are message index plus one, so 0 means no message; the range check
             // guards against messages cleared since the indicators were drawn.
-            if (mode > 0 && mode <= ParseInfo.ParseMessages.Count)
+            if (messageNumber > 0 && messageNumber <= ParseInfo.ParseMessages.Count)
             {
-                ShowToolTip(ParseInfo.ParseMessages[mode - 1].Message, isWarning ? "Warning" : "Semantic error", new Point(clientMousePosition.X + 6, PointYFromPosition(charPos) + FontHeight + 8), int.MaxValue, TooltipErrorBackColor);
+                ShowToolTip(ParseInfo.ParseMessages[messageNumber - 1].Message, isWarning ? "Warning" : "Semantic error", new Point(clientMousePosition.X + 6, PointYFromPosition(charPos) + FontHeight + 8), int.MaxValue, TooltipErrorBackColor);
                 return true;
             }
             return false;
@@ -1018,7 +1015,7 @@ namespace DaxscillaEditor
                 EditObject?.TomObject is TablePermission tp
                     ? CreateContextFor.RLS(tp)
                     // calculated column
-                    : (EditObject?.Owner as CalculatedColumn) is var calc && calc != null
+                    : EditObject?.Owner is CalculatedColumn calc
                     ? CreateContextFor.CalculatedColumn(calc)
                     : null,
                 isSelectedMeasureInCommandBar: DaxEditMode == DaxEditMode.PowerPivotCalculation && EditObject.IsMeasureSelectionObject(),
@@ -1181,7 +1178,7 @@ namespace DaxscillaEditor
                 IToken next = token.GetNext(Tokens);
                 // Clamped to the document end, e.g. a token at 95..99 in 98 characters styles 3
                 // characters.
-                int styleBits = System.Math.Min(TextLength - 1, token.StopIndex) - token.StartIndex + 1;
+                int styleLength = System.Math.Min(TextLength - 1, token.StopIndex) - token.StartIndex + 1;
                 var tokenIsComment = token.IsComment();
                 var tokenIsKeyword = token.IsKeyword();
                 var tokenIsProperty = token.IsProperty();
@@ -1224,61 +1221,61 @@ namespace DaxscillaEditor
                         else
                         {
                             SetStyling(space - urlPos, (int)DaxStyle.Url);
-                            // styleBits - space is the text after the URL, up to the end of the
+                            // styleLength - space is the text after the URL, up to the end of the
                             // comment token.
-                            SetStyling(styleBits - space, (int)DaxStyle.Comment);
+                            SetStyling(styleLength - space, (int)DaxStyle.Comment);
                         }
                     }
                     else
                     {
-                        SetStyling(styleBits, (int)DaxStyle.Comment);
+                        SetStyling(styleLength, (int)DaxStyle.Comment);
                     }
                 }
                 else if (token.Type == DaxLexer.QUOTE_DOUBLE || token.Type == DaxLexer.QUOTE_SINGLE)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Bracket);
+                    SetStyling(styleLength, (int)DaxStyle.Bracket);
                 }
                 else if (token.Type == DaxLexer.STRING || token.Type == DaxLexer.NUMBER)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.String);
+                    SetStyling(styleLength, (int)DaxStyle.String);
                 }
                 else if (tokenIsKeyword)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Keyword);
+                    SetStyling(styleLength, (int)DaxStyle.Keyword);
                 }
                 else if (tokenIsVariable)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Variable);
+                    SetStyling(styleLength, (int)DaxStyle.Variable);
                 }
                 else if (tokenIsProperty)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Property);
+                    SetStyling(styleLength, (int)DaxStyle.Property);
                 }
                 else if (tokenIsFunction && next?.Type == DaxLexer.BRACKETLEFT)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Function);
+                    SetStyling(styleLength, (int)DaxStyle.Function);
                 }
                 else if (tokenIsMeasureRef)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.MeasureRef);
+                    SetStyling(styleLength, (int)DaxStyle.MeasureRef);
                 }
                 else if (tokenIsColumnRef)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.ColumnRef);
+                    SetStyling(styleLength, (int)DaxStyle.ColumnRef);
                 }
                 else if (tokenIsMaybeTableRef)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.TableRef);
+                    SetStyling(styleLength, (int)DaxStyle.TableRef);
                 }
                 else if (token.Type == DaxLexer.BRACKETLEFT || token.Type == DaxLexer.BRACKETRIGHT || token.Type == DaxLexer.BOOLEAN || token.Type == DaxLexer.BLANK)
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Literal);
+                    SetStyling(styleLength, (int)DaxStyle.Literal);
                 }
                 else
                 {
-                    SetStyling(styleBits, (int)DaxStyle.Default);
+                    SetStyling(styleLength, (int)DaxStyle.Default);
                 }
-                stylePos += styleBits;
+                stylePos += styleLength;
             }
             if (stylePos < endPos)
             {
@@ -1297,7 +1294,7 @@ namespace DaxscillaEditor
         private void DoCodeFolding()
         {
             int startOfLine = 0;
-            int curr = 1024;
+            int foldLevel = 1024;
             int startBraceCount = 0;
             int endBraceCount = 0;
             foreach (var token in Tokens)
@@ -1310,19 +1307,19 @@ namespace DaxscillaEditor
                         var newLineAt = LineFromPosition(token.StopIndex + 1);
                         if (newLineAt > startOfLine)
                         {
-                            Lines[startOfLine].FoldLevel = curr;
+                            Lines[startOfLine].FoldLevel = foldLevel;
                             if (startBraceCount > endBraceCount)
                             {
-                                curr += startBraceCount - endBraceCount;
+                                foldLevel += startBraceCount - endBraceCount;
                                 Lines[startOfLine].FoldLevelFlags = FoldLevelFlags.Header;
                             }
                             if (endBraceCount > startBraceCount)
                             {
-                                curr -= endBraceCount - startBraceCount;
+                                foldLevel -= endBraceCount - startBraceCount;
                             }
                             for (int i = startOfLine + 1; i <= newLineAt; i++)
                             {
-                                Lines[i].FoldLevel = curr;
+                                Lines[i].FoldLevel = foldLevel;
                             }
                             startBraceCount = 0;
                             endBraceCount = 0;
@@ -1520,7 +1517,7 @@ namespace DaxscillaEditor
             {
                 return false;
             }
-            Tokens = (IReadOnlyList<IToken>)AstHelper.Tokenize(Text, DaxSettings.DaxLocale, true);
+            Tokens = AstHelper.Tokenize(Text, DaxSettings.DaxLocale, true);
             lastTokenizedText = Text;
             daxVariables.Clear();
             daxVariablesFullyLoaded = false;
