@@ -75,8 +75,8 @@ namespace DaxscillaEditor.PopupControl
                     {
                         // Assumes the display text contains a bracket; without one the index is -1
                         // and the search throws.
-                        int htmlDotIndex = item.DisplayText.IndexOf("[");
-                        if (item.DisplayText.IndexOf(filterString, htmlDotIndex, StringComparison.OrdinalIgnoreCase) == htmlDotIndex + 1)
+                        int bracketIndex = item.DisplayText.IndexOf("[");
+                        if (item.DisplayText.IndexOf(filterString, bracketIndex, StringComparison.OrdinalIgnoreCase) == bracketIndex + 1)
                         {
                             int score = preselectFromUsage ? GetItemScore(item) : 0;
 
@@ -128,8 +128,8 @@ namespace DaxscillaEditor.PopupControl
                 return item.DisplayText.IndexOf(filterString, StringComparison.OrdinalIgnoreCase);
             else if (item.ItemType == AutoCompleteItemType.Column)
             {
-                int htmlDotIndex = item.DisplayText.IndexOf("[");
-                return item.DisplayText.IndexOf(filterString, htmlDotIndex + 1, StringComparison.OrdinalIgnoreCase);
+                int bracketIndex = item.DisplayText.IndexOf("[");
+                return item.DisplayText.IndexOf(filterString, bracketIndex + 1, StringComparison.OrdinalIgnoreCase);
             }
 
             return -1;
@@ -140,8 +140,7 @@ namespace DaxscillaEditor.PopupControl
         /// </summary>
         public static void UpdateHighlightRange(AutoCompleteItem item, string filterString, Configuration.AutoCompleteFilterMode filterMode)
         {
-            var fd = GetHighlightRange(item, filterString, filterMode);
-            item.CurrentFilterDetails = fd;
+            item.CurrentFilterDetails = GetHighlightRange(item, filterString, filterMode);
         }
 
         private static FilterMatchDetails GetHighlightRange(AutoCompleteItem item, string filterString, Configuration.AutoCompleteFilterMode filterMode)
@@ -166,13 +165,13 @@ namespace DaxscillaEditor.PopupControl
             }
             else if (item.ItemType == AutoCompleteItemType.Column)
             {
-                int htmlDotIndex = item.DisplayText.IndexOf("[");
+                int bracketIndex = item.DisplayText.IndexOf("[");
                 // A quoted filter without a bracket is matched against the table part only, before
                 // the bracket.
                 if (filterString.StartsWith("'") && !filterString.Contains('['))
                 {
                     filterString = filterString.Replace("'", "");
-                    return new FilterMatchDetails(item.DisplayText.Substring(0, htmlDotIndex).IndexOf(filterString, StringComparison.OrdinalIgnoreCase), filterString.Length);
+                    return new FilterMatchDetails(item.DisplayText.Substring(0, bracketIndex).IndexOf(filterString, StringComparison.OrdinalIgnoreCase), filterString.Length);
                 }
 
                 // Filter like "'Sales'[Am" is split into a table part and a column part; both must
@@ -183,15 +182,15 @@ namespace DaxscillaEditor.PopupControl
                     var columnIdentifier = filterString.Substring(filterString.IndexOf("[") + 1);
 
                     int tableIdentifierIndex = item.DisplayText.IndexOf(tableIdentifier, StringComparison.OrdinalIgnoreCase);
-                    int columnIdentifierIndex = item.DisplayText.IndexOf(columnIdentifier, htmlDotIndex, StringComparison.OrdinalIgnoreCase);
+                    int columnIdentifierIndex = item.DisplayText.IndexOf(columnIdentifier, bracketIndex, StringComparison.OrdinalIgnoreCase);
 
                     // If the table part is not found before the bracket, matching falls through to
                     // the plain substring search below.
-                    if (tableIdentifierIndex >= 0 && tableIdentifierIndex < htmlDotIndex)
+                    if (tableIdentifierIndex >= 0 && tableIdentifierIndex < bracketIndex)
                     {
                         if (columnIdentifier == "")
                             return new FilterMatchDetails(tableIdentifierIndex, tableIdentifier.Length);
-                        else if (columnIdentifierIndex >= 0 && columnIdentifierIndex >= htmlDotIndex)
+                        else if (columnIdentifierIndex >= 0 && columnIdentifierIndex >= bracketIndex)
                             return new FilterMatchDetails(tableIdentifierIndex, tableIdentifier.Length, columnIdentifierIndex, columnIdentifier.Length);
                         else return FilterMatchDetails.Hidden;
                     }

@@ -663,8 +663,7 @@ namespace DaxscillaEditor.Features.AutoComplete
                         if (vdbn.Parent is FunctionNode)
                         {
                             var calltipForVarDeclaration = CalltipDeterminer.GetCalltip(tokens, vdbn.FromChar, true);
-                            var paramType = DetermineExpectedParamTypes(vdbn.Parent, DaxParserHelper.GetTokenAtPos(tokens, vdbn.FromChar - 1), calltipForVarDeclaration);
-                            return paramType;
+                            return DetermineExpectedParamTypes(vdbn.Parent, DaxParserHelper.GetTokenAtPos(tokens, vdbn.FromChar - 1), calltipForVarDeclaration);
                         }
                         else if (vdbn.Parent is MeasureDeclarationNode)
                         {
@@ -1202,11 +1201,11 @@ namespace DaxscillaEditor.Features.AutoComplete
         private string GetTableFromParameter(CalltipInfo calltipInfo, int parameterIndex, out Table tomTable)
         {
             tomTable = null;
-            var tableName = calltipInfo.GetParam(parameterIndex);
+            var tableToken = calltipInfo.GetParam(parameterIndex);
 
-            if (DaxParserHelper.IsMaybeTableRef(tableName) && DaxParserHelper.GetNext(tableName, tokens).Type == DaxLexer.COMMA)
+            if (DaxParserHelper.IsMaybeTableRef(tableToken) && DaxParserHelper.GetNext(tableToken, tokens).Type == DaxLexer.COMMA)
             {
-                string tn = tableName.Text;
+                string tn = tableToken.Text;
                 tomTable = model.Tables.Find(tn);
                 if (tomTable != null)
                 {
@@ -1228,12 +1227,12 @@ namespace DaxscillaEditor.Features.AutoComplete
         /// </summary>
         private DaxColumn GetBaseColumnFromParameter(CalltipInfo calltipInfo, int parameterIndex)
         {
-            var tableName = calltipInfo.GetParam(parameterIndex);
-            var colToken = DaxParserHelper.GetNext(tableName, tokens);
+            var tableToken = calltipInfo.GetParam(parameterIndex);
+            var colToken = DaxParserHelper.GetNext(tableToken, tokens);
             var nextToken = DaxParserHelper.GetNext(colToken, tokens);
-            if (DaxParserHelper.IsMaybeTableRef(tableName) && colToken.Type == DaxLexer.BRACKETED_IDENTIFIER && nextToken.Type == DaxLexer.COMMA)
+            if (DaxParserHelper.IsMaybeTableRef(tableToken) && colToken.Type == DaxLexer.BRACKETED_IDENTIFIER && nextToken.Type == DaxLexer.COMMA)
             {
-                string tableNameStr = tableName.Text;
+                string tableNameStr = tableToken.Text;
                 var tomTable = model.Tables.Find(tableNameStr);
                 if (tomTable != null)
                 {
@@ -1444,7 +1443,7 @@ namespace DaxscillaEditor.Features.AutoComplete
                 items.AddRange(GetACItemsForTables(10).Select(aci => { aci.ReplaceText += "[New Measure] = "; aci.AfterInsertionAnchor = -15; aci.AfterInsertionCaret = -4; return aci; }));
                 // Redefining an existing measure inserts its current expression after " = ", then
                 // selects that expression.
-                items.AddRange(GetACItemsForMeasures(11, true).Select(aci => { var tag = aci.Tag; if (tag is Measure m) aci.Insertion = (i) => new AutoCompleteInsertionDetails { ReplaceText = i.ReplaceText + " = " + m.Expression, AfterInsertionAnchor = i.ReplaceText.Length + 3 }; return aci; }));
+                items.AddRange(GetACItemsForMeasures(11, true).Select(aci => { if (aci.Tag is Measure m) aci.Insertion = (i) => new AutoCompleteInsertionDetails { ReplaceText = i.ReplaceText + " = " + m.Expression, AfterInsertionAnchor = i.ReplaceText.Length + 3 }; return aci; }));
             }
             else if (editor.Mode != DaxEditMode.Object && opener.Type == DaxLexer.COLUMN)
             {
@@ -1961,12 +1960,12 @@ namespace DaxscillaEditor.Features.AutoComplete
             // Blocks the editor events raised by the insertion from reopening the popup.
             suspendAutoComplete = true;
 
-            var s = item.Insertion?.Invoke(item);
+            var insertionDetails = item.Insertion?.Invoke(item);
 
-            var textToInsert = s?.ReplaceText ?? item.ReplaceText;
-            var insertionAnchor = s?.AfterInsertionAnchor ?? item.AfterInsertionAnchor;
-            var insertionCaret = s?.AfterInsertionCaret ?? item.AfterInsertionCaret;
-            bool func = false;
+            var textToInsert = insertionDetails?.ReplaceText ?? item.ReplaceText;
+            var insertionAnchor = insertionDetails?.AfterInsertionAnchor ?? item.AfterInsertionAnchor;
+            var insertionCaret = insertionDetails?.AfterInsertionCaret ?? item.AfterInsertionCaret;
+            bool isFunction = false;
             var nextToken = Dax.Analyzer.Parser.DaxParserHelper.GetTokenAtPos(editor.Tokens, editor.Position);
             // If the caret sits before an already closed quote or bracket, the replacement
             // includes it so it is not doubled.
@@ -1974,11 +1973,11 @@ namespace DaxscillaEditor.Features.AutoComplete
             if (item.ItemType == AutoCompleteItemType.Function)
             {
                 textToInsert += formatOptions.SpaceAfterFunction ? " ()" : "()";
-                func = true;
+                isFunction = true;
             }
             // Function caret goes inside the parentheses. "SUM()" of length 5 puts it at
             // replaceFrom+4.
-            int positionAfterInsertion = textToInsert.Length - (func ? 1 : 0);
+            int positionAfterInsertion = textToInsert.Length - (isFunction ? 1 : 0);
             editor.PerformAutoComplete(replaceFrom, replaceTo, textToInsert, replaceFrom + positionAfterInsertion);
             // move the caret to the anchor (if needed) plus add the offset
             if (insertionAnchor != 0 || insertionCaret != 0)
