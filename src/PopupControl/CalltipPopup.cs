@@ -242,12 +242,12 @@ namespace DaxscillaEditor.PopupControl
             // The link state is set by mouse movement. While it is on and a parameter is
             // highlighted, the function name at the start of pre is drawn as a link and the rest
             // of pre follows it.
-            var location1 = new Point(pnlFlipButtonsWidth, paddingHeight);
+            var preLocation = new Point(pnlFlipButtonsWidth, paddingHeight);
             //Draw pre syntax
             if (functionLinkShown && currentCalltipInfo.ParameterIndex >= 0)
             {
                 //Draw function name link
-                TextRenderer.DrawText(e.Graphics, functionName, tooltipFontUl, location1, UrlColor);
+                TextRenderer.DrawText(e.Graphics, functionName, tooltipFontUl, preLocation, UrlColor);
 
                 //Draw pre without function name string
                 var functionNameSize = TextRenderer.MeasureText(functionName, tooltipFontUl);
@@ -256,25 +256,25 @@ namespace DaxscillaEditor.PopupControl
                 if (functionName.Length < pre.Length)
                 {
                     TextRenderer.DrawText(e.Graphics, pre.Substring(functionName.Length), tooltipFont,
-                        new Point(location1.X + functionNameSize.Width - emCharacter, location1.Y), ForeColor);
+                        new Point(preLocation.X + functionNameSize.Width - emCharacter, preLocation.Y), ForeColor);
                 }
             }
             else
             {
-                TextRenderer.DrawText(e.Graphics, pre, tooltipFont, location1, ForeColor);
+                TextRenderer.DrawText(e.Graphics, pre, tooltipFont, preLocation, ForeColor);
             }
 
             //Draw highlighted text
-            var location2 = new Point(pnlFlipButtonsWidth + preSize.Width, paddingHeight);
+            var highlightLocation = new Point(pnlFlipButtonsWidth + preSize.Width, paddingHeight);
             // With ParameterIndex -1 the highlight is the function name itself, so the highlight
             // becomes the link.
-            Font font2 = currentCalltipInfo.ParameterIndex == -1 && functionLinkShown ? tooltipFontBoldUl : tooltipFontBold;
-            Color color2 = currentCalltipInfo.ParameterIndex == -1 && functionLinkShown ? UrlColor : HighlightColor;
-            TextRenderer.DrawText(e.Graphics, highlightText, font2, location2, color2);
+            Font highlightFont = currentCalltipInfo.ParameterIndex == -1 && functionLinkShown ? tooltipFontBoldUl : tooltipFontBold;
+            Color highlightTextColor = currentCalltipInfo.ParameterIndex == -1 && functionLinkShown ? UrlColor : HighlightColor;
+            TextRenderer.DrawText(e.Graphics, highlightText, highlightFont, highlightLocation, highlightTextColor);
 
             //Draw post
-            var location3 = new Point(pnlFlipButtonsWidth + preSize.Width + highlightSize.Width, paddingHeight);
-            TextRenderer.DrawText(e.Graphics, post, tooltipFont, location3, ForeColor);
+            var postLocation = new Point(pnlFlipButtonsWidth + preSize.Width + highlightSize.Width, paddingHeight);
+            TextRenderer.DrawText(e.Graphics, post, tooltipFont, postLocation, ForeColor);
 
             // Calculate description width
             var descriptionRect = new Rectangle(
@@ -354,9 +354,9 @@ namespace DaxscillaEditor.PopupControl
         )
         {
             var alt = calltipInfo.SyntaxAlternatives[alternative];
-            // Here pre is the syntax with the highlight removed, i.e. pre and post of OnPaint
+            // Here preAndPost is the syntax with the highlight removed, i.e. pre and post of OnPaint
             // together, so the whole row is measured.
-            string pre = alt.Syntax.Remove(alt.HighlightFrom, alt.HighlightUntil - alt.HighlightFrom + 1);
+            string preAndPost = alt.Syntax.Remove(alt.HighlightFrom, alt.HighlightUntil - alt.HighlightFrom + 1);
             string highlightText = alt.Syntax.Substring(
                 alt.HighlightFrom,
                 alt.HighlightUntil - alt.HighlightFrom + 1);
@@ -369,7 +369,7 @@ namespace DaxscillaEditor.PopupControl
                 dpiFactor.Width
             );
 
-            var preSize = TextRenderer.MeasureText(pre, tooltipFont);
+            var preAndPostSize = TextRenderer.MeasureText(preAndPost, tooltipFont);
             var highlightSize = TextRenderer.MeasureText(highlightText, tooltipFontBold);
 
             // The height of 40 only proposes a size; WordBreak wraps within the width and the
@@ -380,7 +380,7 @@ namespace DaxscillaEditor.PopupControl
             );
 
             return new Size(
-                Math.Max(descriptionSize.Width + tagsWidth, preSize.Width + highlightSize.Width) + pnlFlipButtonsWidth + (int)(2 * dpiFactor.Width),
+                Math.Max(descriptionSize.Width + tagsWidth, preAndPostSize.Width + highlightSize.Width) + pnlFlipButtonsWidth + (int)(2 * dpiFactor.Width),
                 tooltipFont.Height + descriptionSize.Height + (int)(6 * dpiFactor.Height)
             );
         }

@@ -244,7 +244,7 @@ namespace DaxscillaEditor.Features.Calltips
                 {
                     // Check if this should be two-part, one-part, or separated by parens altogether.
                     var preInfo = GetCalltip(request.Tokens, request.FunctionToken.StartIndex, true);
-                    var isTablevalOrColumn =
+                    var isCalculateFilterArgument =
                         preInfo != null && (preInfo.FunctionToken == TokenKind.FUNC_CALCULATE || preInfo.FunctionToken == TokenKind.FUNC_CALCULATETABLE) && preInfo.ParameterIndex > 0;
 
                     var noparensHighlight = (0, function.Name.Length - 1);
@@ -263,7 +263,7 @@ namespace DaxscillaEditor.Features.Calltips
                         ? function.Description
                         : function.Parameters[0].Description);
 
-                    if (isTablevalOrColumn)
+                    if (isCalculateFilterArgument)
                     {
                         infoResp.AddAlternative(function.Name + " ( )", noparensHighlight, new ParameterMetadata()
                         {
@@ -380,9 +380,9 @@ namespace DaxscillaEditor.Features.Calltips
             if (request.CurrentParamIndex == 0)
             {
                 // Just straight-up expression.
-                var info1 = GetCalltipUsingParameterGroups(function, 1, 0, 0, new int[1]);
-                info1.AddAlternativeUsingParameterGroups(0, 0, 0);
-                return info1;
+                var info = GetCalltipUsingParameterGroups(function, 1, 0, 0, new int[1]);
+                info.AddAlternativeUsingParameterGroups(0, 0, 0);
+                return info;
             }
 
             // The kind of the previous argument is needed. If the caret index runs past the
@@ -392,26 +392,26 @@ namespace DaxscillaEditor.Features.Calltips
 
             // If the first argument is an expression, the signature starts with it. Otherwise
             // group 0 is skipped and positions shift down by one.
-            var hasNameParam = paramIndexTypes[0] == 0;
+            var hasGrandTotalFilter = paramIndexTypes[0] == 0;
             var numColrefGroups = paramIndexTypes.Take(request.CurrentParamIndex).Count(p => p == 1);
             if (paramIndexTypes[request.CurrentParamIndex - 1] == 0)
             {
                 // Column reference. 1-indexed, skip over prev Name ColumnName, ColumnName, groups, then add counts of 0 and 2.
-                return GetCalltipUsingParameterGroups(function, 1, numColrefGroups * 3 + (hasNameParam ? 1 : 0), hasNameParam ? 1 : 0, hasNameParam ? null : new int[1]);
+                return GetCalltipUsingParameterGroups(function, 1, numColrefGroups * 3 + (hasGrandTotalFilter ? 1 : 0), hasGrandTotalFilter ? 1 : 0, hasGrandTotalFilter ? null : new int[1]);
             }
 
             if (paramIndexTypes[request.CurrentParamIndex - 1] == 1)
             {
                 // End of a column reference, so add column ref group.
-                return GetCalltipUsingParameterGroups(function, 1, (numColrefGroups - 1) * 3 + (hasNameParam ? 2 : 1), hasNameParam ? 1 : 0, hasNameParam ? null : new int[1]);
+                return GetCalltipUsingParameterGroups(function, 1, (numColrefGroups - 1) * 3 + (hasGrandTotalFilter ? 2 : 1), hasGrandTotalFilter ? 1 : 0, hasGrandTotalFilter ? null : new int[1]);
             }
 
             if (paramIndexTypes[request.CurrentParamIndex - 1] == 2)
             {
                 // After a name, two forms are offered: the layout with optional parameters
                 // dropped, and the full group layout.
-                var info = GetCalltipUsingParameterGroups(function, 1, numColrefGroups * 2 + (hasNameParam ? 1 : 0), hasNameParam ? 1 : 0, hasNameParam ? null : new int[1], true);
-                info.AddAlternativeUsingParameterGroups(1, (numColrefGroups - 1) * 3 + (hasNameParam ? 3 : 2), hasNameParam ? 1 : 0, hasNameParam ? null : new int[1]);
+                var info = GetCalltipUsingParameterGroups(function, 1, numColrefGroups * 2 + (hasGrandTotalFilter ? 1 : 0), hasGrandTotalFilter ? 1 : 0, hasGrandTotalFilter ? null : new int[1], true);
+                info.AddAlternativeUsingParameterGroups(1, (numColrefGroups - 1) * 3 + (hasGrandTotalFilter ? 3 : 2), hasGrandTotalFilter ? 1 : 0, hasGrandTotalFilter ? null : new int[1]);
                 return info;
             }
 
@@ -427,45 +427,45 @@ namespace DaxscillaEditor.Features.Calltips
 
             // Leading arguments that are full column references form the group-by section. The
             // first argument that is not one (ignoring the close paren) starts the next section.
-            var firstColumnSection = request.ParameterTokens.FirstIndexOf(t => !DaxParserHelper.IsFullColumnRef(t, request.Tokens) && t.Type != TokenKind.FUNC_CLOSEPAREN);
-            if (firstColumnSection == -1)
-                firstColumnSection = int.MaxValue;
-            var firstForSection = request.ParameterTokens.FirstIndexOf(t => t.Type == TokenKind.FUNC_NAMESEP);
-            if (firstForSection == -1)
-                firstForSection = int.MaxValue;
+            var firstFilterTableIndex = request.ParameterTokens.FirstIndexOf(t => !DaxParserHelper.IsFullColumnRef(t, request.Tokens) && t.Type != TokenKind.FUNC_CLOSEPAREN);
+            if (firstFilterTableIndex == -1)
+                firstFilterTableIndex = int.MaxValue;
+            var firstNameIndex = request.ParameterTokens.FirstIndexOf(t => t.Type == TokenKind.FUNC_NAMESEP);
+            if (firstNameIndex == -1)
+                firstNameIndex = int.MaxValue;
             var index = request.CurrentParamIndex;
-            if (index < firstColumnSection && index < firstForSection)
+            if (index < firstFilterTableIndex && index < firstNameIndex)
             {
-                var info1 = GetCalltipUsingParameterGroups(function, 0, index, 0);
+                var info = GetCalltipUsingParameterGroups(function, 0, index, 0);
                 // Alternatives are only offered when the caret is on the last argument, since
                 // arguments to the right already fix which section this is.
                 if (request.RemainingParams > 0)
-                    return info1;
-                info1.AddAlternativeUsingParameterGroups(1, index, index);
-                info1.AddAlternativeUsingParameterGroups(2, index, index, new[] {1});
-                return info1;
+                    return info;
+                info.AddAlternativeUsingParameterGroups(1, index, index);
+                info.AddAlternativeUsingParameterGroups(2, index, index, new[] {1});
+                return info;
             }
 
-            if (index >= firstColumnSection && index < firstForSection)
+            if (index >= firstFilterTableIndex && index < firstNameIndex)
             {
-                var info1 = GetCalltipUsingParameterGroups(function, 1, index, firstColumnSection);
+                var info = GetCalltipUsingParameterGroups(function, 1, index, firstFilterTableIndex);
                 if (request.RemainingParams > 0)
-                    return info1;
-                info1.AddAlternativeUsingParameterGroups(2, index, index);
-                if (index == firstColumnSection)
-                    info1.AddAlternativeUsingParameterGroups(0, index, 0);
-                return info1;
+                    return info;
+                info.AddAlternativeUsingParameterGroups(2, index, index);
+                if (index == firstFilterTableIndex)
+                    info.AddAlternativeUsingParameterGroups(0, index, 0);
+                return info;
             }
 
-            if (index >= firstForSection)
+            if (index >= firstNameIndex)
             {
-                var info1 = GetCalltipUsingParameterGroups(function, 2, index, firstForSection,
-                    firstColumnSection > firstForSection ? new[] { 1 } : firstForSection == 0 ? new[] {0, 1} : null);
+                var info = GetCalltipUsingParameterGroups(function, 2, index, firstNameIndex,
+                    firstFilterTableIndex > firstNameIndex ? new[] { 1 } : firstNameIndex == 0 ? new[] {0, 1} : null);
                 if (request.RemainingParams > 0)
-                    return info1;
-                if (index == firstForSection)
-                    info1.AddAlternativeUsingParameterGroups(1, index, firstForSection);
-                return info1;
+                    return info;
+                if (index == firstNameIndex)
+                    info.AddAlternativeUsingParameterGroups(1, index, firstNameIndex);
+                return info;
             }
 
             return null;
@@ -618,12 +618,12 @@ namespace DaxscillaEditor.Features.Calltips
                 case TokenKind.FUNC_CLOSINGBALANCEYEAR:
                 case TokenKind.FUNC_OPENINGBALANCEYEAR:
                 case TokenKind.FUNC_TOTALYTD:
-                    var info1 = GetSimpleCalltip(function, paramIndex);
+                    var info = GetSimpleCalltip(function, paramIndex);
                     // On the third argument with nothing after it, an extra signature built from
                     // parameters 2 and 3 is offered.
                     if (paramIndex == 2 && remainingParams == 0)
-                        info1.AddAlternative(2, 3);
-                    return info1;
+                        info.AddAlternative(2, 3);
+                    return info;
                 case TokenKind.FUNC_GROUPBY:
                 case TokenKind.FUNC_SUMMARIZE:
                     // Handles all variations
@@ -744,19 +744,19 @@ namespace DaxscillaEditor.Features.Calltips
             var repeatingParamsOptional = function.Parameters[function.Parameters.Length - 1].Optional;
 
             var paramList = function.Parameters;
-            var ct = paramList.Length;
+            var paramCount = paramList.Length;
             var curSyntax = function.Name + " ( ";
             // The signature is extended until it reaches the caret's argument, so the highlighted
             // slot always exists.
-            for (var i = 0; i < Math.Max(ct, highlightParamIndex + 1); ++i)
+            for (var i = 0; i < Math.Max(paramCount, highlightParamIndex + 1); ++i)
             {
-                var param = paramList[Math.Min(i, ct - 1)];
+                var param = paramList[Math.Min(i, paramCount - 1)];
                 if (i > 0)
                     curSyntax += ", ";
 
                 // Numbering starts at the last declared parameter. With 2 parameters, index 1
                 // becomes Name1, index 2 becomes Name2, and so on.
-                var ss = i >= ct - 1 ? $"{i - ct + 2}" : "";
+                var repeatNumber = i >= paramCount - 1 ? $"{i - paramCount + 2}" : "";
 
                 if (i == highlightParamIndex)
                 {
@@ -765,7 +765,7 @@ namespace DaxscillaEditor.Features.Calltips
 
                 // Repeated slots beyond the declared list are always shown as optional. The first
                 // repeated slot is optional only if the last parameter is.
-                curSyntax += i >= ct || (repeatingParamsOptional && i == ct - 1) ? $"[{param.Name}{ss}] " : param.Name + ss + " ";
+                curSyntax += i >= paramCount || (repeatingParamsOptional && i == paramCount - 1) ? $"[{param.Name}{repeatNumber}] " : param.Name + repeatNumber + " ";
 
                 if (i == highlightParamIndex)
                 {
@@ -806,12 +806,12 @@ namespace DaxscillaEditor.Features.Calltips
 
             var repeatsRemainingParamsInSyntax = numOptionalSuffixSteadyParams == 1;
 
-            var ct = paramList.Length;
+            var paramCount = paramList.Length;
             // This finds which pair the caret is in and which position within the pair. For
             // example, with 1 prefix parameter and caret index 4, it is pair 1, and
             // highlightParamMod 2 is the pair's second parameter. Inside the prefix the index is
             // kept as is, so -1 means the caret is on the function name.
-            var firstRepeatIndex = highlightParamIndex >= repeatableParamIndex
+            var highlightRepeatIndex = highlightParamIndex >= repeatableParamIndex
                 ? (highlightParamIndex - repeatableParamIndex) / 2
                 : -1; // 0 indicates index zero, -1 indicates the default
             var highlightParamMod = highlightParamIndex < repeatableParamIndex
@@ -819,7 +819,7 @@ namespace DaxscillaEditor.Features.Calltips
                 : (highlightParamIndex - repeatableParamIndex) % 2 + repeatableParamIndex;
 
             // Throw stuff if not as expected.
-            if (ct != repeatableParamIndex + 2 + numOptionalSuffixSteadyParams)
+            if (paramCount != repeatableParamIndex + 2 + numOptionalSuffixSteadyParams)
             {
                 throw new NotSupportedException();
             }
@@ -883,12 +883,12 @@ namespace DaxscillaEditor.Features.Calltips
             }
 
             // Repeats and stuff
-            for (var repeatI = 0; repeatI <= Math.Max(firstRepeatIndex, 0); ++repeatI)
+            for (var repeatI = 0; repeatI <= Math.Max(highlightRepeatIndex, 0); ++repeatI)
             {
-                if (repeatI == 1 && repeatI < firstRepeatIndex)
+                if (repeatI == 1 && repeatI < highlightRepeatIndex)
                     curSyntax += ", ...";
 
-                if (repeatI >= 1 && repeatI < firstRepeatIndex) continue;
+                if (repeatI >= 1 && repeatI < highlightRepeatIndex) continue;
                 for (var j = 0; j < 2; ++j)
                 {
                     var paramIndex = repeatableParamIndex + repeatI * 2 + j;
@@ -897,7 +897,7 @@ namespace DaxscillaEditor.Features.Calltips
                     // follows, that slot may instead be the trailing optional parameter. The
                     // syntax up to this point is saved to build that alternative.
                     if (repeatsRemainingParamsInSyntax && remainingParams == 0 && j == 0 &&
-                        repeatI == firstRepeatIndex &&
+                        repeatI == highlightRepeatIndex &&
                         paramIndex == highlightParamIndex && repeatI > 0)
                         altFirstSyntax = curSyntax;
 
@@ -931,9 +931,9 @@ namespace DaxscillaEditor.Features.Calltips
                 {
                     // The +2 skips the ", " so the alternative highlights just the suffix
                     // parameter's bracketed name.
-                    var idxOf = altFirstSyntax.Length + 2;
+                    var altHighlightFrom = altFirstSyntax.Length + 2;
                     altFirstSyntax += ", [" + lastParam.Name + "]";
-                    info.AddAlternative(altFirstSyntax + " ) ", (idxOf, altFirstSyntax.Length - 1),
+                    info.AddAlternative(altFirstSyntax + " ) ", (altHighlightFrom, altFirstSyntax.Length - 1),
                                         lastParam);
                 }
             }
