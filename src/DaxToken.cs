@@ -52,7 +52,3 @@ namespace DaxscillaEditor
         }
     }
 }
-
-namespace DaxscillaEditor.Features.Tokens
-{
-}

@@ -130,91 +130,91 @@ namespace DaxscillaEditor
                 },
 
                 {
-                    1, new TextItemStyle
+                    (int)DaxStyle.Keyword, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(219850)
                     }
                 },
 
                 {
-                    2, new TextItemStyle
+                    (int)DaxStyle.Function, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(219850)
                     }
                 },
 
                 {
-                    9, new TextItemStyle
+                    (int)DaxStyle.Variable, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(4829359)
                     }
                 },
 
                 {
-                    6, new TextItemStyle
+                    (int)DaxStyle.Bracket, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(3355443)
                     }
                 },
 
                 {
-                    12, new TextItemStyle
+                    (int)DaxStyle.ColumnRef, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(3355443)
                     }
                 },
 
                 {
-                    13, new TextItemStyle
+                    (int)DaxStyle.TableRef, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(3355443)
                     }
                 },
 
                 {
-                    11, new TextItemStyle
+                    (int)DaxStyle.MeasureRef, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(3355443)
                     }
                 },
 
                 {
-                    4, new TextItemStyle
+                    (int)DaxStyle.Comment, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(3776571)
                     }
                 },
 
                 {
-                    3, new TextItemStyle
+                    (int)DaxStyle.String, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(14233892)
                     }
                 },
 
                 {
-                    10, new TextItemStyle
+                    (int)DaxStyle.Property, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(15630104)
                     }
                 },
 
                 {
-                    5, new TextItemStyle
+                    (int)DaxStyle.Literal, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(9781256)
                     }
                 },
 
                 {
-                   7, new TextItemStyle
+                   (int)DaxStyle.Watermark, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(8421504)
                     }
                 },
 
                 {
-                  8, new TextItemStyle
+                  (int)DaxStyle.Url, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(255),
                         Underline = true
@@ -222,7 +222,7 @@ namespace DaxscillaEditor
                 },
 
                 {
-                   34, new TextItemStyle
+                   Style.BraceLight, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(0),
                         Bold = true
@@ -230,7 +230,7 @@ namespace DaxscillaEditor
                 },
 
                 {
-                    35, new TextItemStyle
+                    Style.BraceBad, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(16711680),
                         Bold = true
@@ -319,91 +319,91 @@ namespace DaxscillaEditor
                 },
 
                 {
-                    1, new TextItemStyle
+                    (int)DaxStyle.Keyword, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(38399)
                     }
                 },
 
                 {
-                    2, new TextItemStyle
+                    (int)DaxStyle.Function, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(38399)
                     }
                 },
 
                 {
-                    9, new TextItemStyle
+                    (int)DaxStyle.Variable, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(4516071)
                     }
                 },
 
                 {
-                    6, new TextItemStyle
+                    (int)DaxStyle.Bracket, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(11579568)
                     }
                 },
 
                 {
-                    12, new TextItemStyle
+                    (int)DaxStyle.ColumnRef, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(11579568)
                     }
                 },
 
                 {
-                    13, new TextItemStyle
+                    (int)DaxStyle.TableRef, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(11579568)
                     }
                 },
 
                 {
-                    11, new TextItemStyle
+                    (int)DaxStyle.MeasureRef, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(11579568)
                     }
                 },
 
                 {
-                    4, new TextItemStyle
+                    (int)DaxStyle.Comment, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(8832371)
                     }
                 },
 
                 {
-                    3, new TextItemStyle
+                    (int)DaxStyle.String, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(14962244)
                     }
                 },
 
                 {
-                    10, new TextItemStyle
+                    (int)DaxStyle.Property, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(15630104)
                     }
                 },
 
                 {
-                    5, new TextItemStyle
+                    (int)DaxStyle.Literal, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(11894792)
                     }
                 },
 
                 {
-                   7, new TextItemStyle
+                   (int)DaxStyle.Watermark, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(6513507)
                     }
                 },
 
                 {
-                  8, new TextItemStyle
+                  (int)DaxStyle.Url, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(5676246),
                         Underline = true
@@ -411,7 +411,7 @@ namespace DaxscillaEditor
                 },
 
                 {
-                   34, new TextItemStyle
+                   Style.BraceLight, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(16777215),
                         Bold = true
@@ -419,7 +419,7 @@ namespace DaxscillaEditor
                 },
 
                 {
-                    35, new TextItemStyle
+                    Style.BraceBad, new TextItemStyle
                     {
                         ForeColor = Colors.Rgb(16744576),
                         Bold = true

@@ -135,7 +135,7 @@ namespace DaxscillaEditor
                 // pairs, such as name and expression or condition and result. If the argument
                 // count after n is odd, the last unpaired argument, such as the else value of
                 // SWITCH, stays a single item.
-                void parseIgnoreSecondParams(int n)
+                void pairParamsAfter(int n)
                 {
                     paramsText = new List<string>(rawParams.Take(n));
                     for (int i = n; i < rawParams.Count - 1; i += 2)
@@ -162,15 +162,15 @@ namespace DaxscillaEditor
                     case TokenAddColumns:
                     case TokenSelectColumns:
                     case TokenSwitch:
-                        parseIgnoreSecondParams(1); break;
+                        pairParamsAfter(1); break;
                     case TokenRow:
-                        parseIgnoreSecondParams(0); break;
+                        pairParamsAfter(0); break;
                     case TokenGroupBy:
                     case TokenSummarize:
                     case TokenSummarizeColumns:
                         // Leading arguments before the first column reference are kept as single
                         // items, and only the arguments from that column onward are paired.
-                        parseIgnoreSecondParams(funcNode.Args.TakeWhile(arg => !(arg is ColumnNameNode)).Count()); break;
+                        pairParamsAfter(funcNode.Args.TakeWhile(arg => !(arg is ColumnNameNode)).Count()); break;
                     default:
                         paramsText = rawParams; break;
                 }
@@ -250,7 +250,7 @@ namespace DaxscillaEditor
         public static string GetFormattedLine(IReadOnlyList<IToken> tokens, IDaxFormattingOptions options, int firstToken, int lastToken, int cursorPos, out int newCursorPos)
         {
             newCursorPos = 0;
-            var header = "";
+            var formattedLine = "";
 
             var lastNonWs = DaxParserHelper.NotFoundToken.Instance;
             for (int i = firstToken; i <= lastToken; i++)
@@ -258,9 +258,9 @@ namespace DaxscillaEditor
                 var prev = (i - 1 >= firstToken) ? tokens[i - 1] : DaxParserHelper.NotFoundToken.Instance;
                 var token = tokens[i];
 
-                string validToken;
+                string formattedToken;
                 // Original whitespace is dropped, and spacing comes only from the rules below.
-                if (DaxParserHelper.IsWhitespace(token)) { validToken = ""; }
+                if (DaxParserHelper.IsWhitespace(token)) { formattedToken = ""; }
                 else if (DaxParserHelper.IsComment(token))
                 {
                     // A comment keeps its preceding whitespace width, with tabs expanded.
@@ -268,19 +268,19 @@ namespace DaxscillaEditor
                     int spacesCount = DaxParserHelper.IsWhitespace(prev)
                         ? prev.Text.Replace("\t", IndentString(1, options)).Length
                         : DaxParserHelper.Exists(lastNonWs) ? 1 : 0;
-                    validToken = new string(' ', spacesCount) + token.Text;
+                    formattedToken = new string(' ', spacesCount) + token.Text;
                 }
                 else if (DaxParserHelper.IsOperator(token) && DaxParserHelper.Exists(lastNonWs))
                 {
                     // A binary operator gets a leading space only when something precedes it in
                     // the range.
-                    validToken = " " + token.Text;
+                    formattedToken = " " + token.Text;
                 }
-                else if (token.Type == TokenComma) { validToken = token.Text; }
+                else if (token.Type == TokenComma) { formattedToken = token.Text; }
                 else if (IsOpener(token))
                 {
                     var next = DaxParserHelper.GetNextNonWhitespace(tokens, i);
-                    validToken =
+                    formattedToken =
                               ((options.SpaceAfterFunction && DaxParserHelper.IsFunction(lastNonWs)) ||
                               DaxParserHelper.IsOperator(lastNonWs) ? " " : "") +
                               token.Text +
@@ -288,7 +288,7 @@ namespace DaxscillaEditor
                 }
                 else if (IsCloser(token))
                 {
-                    validToken =
+                    formattedToken =
                               (options.ParenthesisSpacing && !(IsAnti(lastNonWs, token)) ? " " : "") +
                               token.Text;
                 }
@@ -296,11 +296,11 @@ namespace DaxscillaEditor
                 {
                     // The lexer token text for a datetime constant excludes its dt"..." wrapper,
                     // so the wrapper is added back.
-                    validToken = "dt\"" + token.Text + "\"";
+                    formattedToken = "dt\"" + token.Text + "\"";
                 }
                 else
                 {
-                    validToken =  // no space after an opening brace, inside a fully qualified column ref
+                    formattedToken =  // no space after an opening brace, inside a fully qualified column ref
                               // or in a simple `(-1)` situation to avoid a `( -1)`
                               (DaxParserHelper.Exists(lastNonWs) && !(IsFullyQualifiedColumn(token, lastNonWs)) &&
                                   !(IsOpener(lastNonWs)) && token.Type != TokenDot && lastNonWs.Type != TokenDot
@@ -312,17 +312,17 @@ namespace DaxscillaEditor
                 // counts only if it ends exactly at the cursor.
                 if (token.StopIndex <= cursorPos)
                 {
-                    newCursorPos += (validToken.Length - (token.StopIndex - token.StartIndex + 1));
+                    newCursorPos += (formattedToken.Length - (token.StopIndex - token.StartIndex + 1));
                 }
 
-                header += validToken;
+                formattedLine += formattedToken;
                 if (!DaxParserHelper.IsWhitespace(token)) { lastNonWs = token; }
             }
 
             // Positions are absolute, so this assumes the first token of the range starts where
             // the output is written.
             newCursorPos = cursorPos + newCursorPos;
-            return header;
+            return formattedLine;
         }
 
         public static void FormatLine(IDaxEditor editor, IDaxFormattingOptions options, int lineNumber)
@@ -334,13 +334,13 @@ namespace DaxscillaEditor
 
             // The line's existing indentation is kept, and only the content after it is
             // reformatted.
-            var head = IndentString(line.Indentation, options) +
+            var formattedLine = IndentString(line.Indentation, options) +
                 GetFormattedLine(editor.Tokens, options, firstToken, lastToken, editor.Position, out int newCursorPos);
 
             // The last line has no newline, so adding one there would grow the document.
-            head += line.Index == editor.LineCount - 1 ? "" : "\n";
+            formattedLine += line.Index == editor.LineCount - 1 ? "" : "\n";
 
-            editor.ReplaceRange(line.Position, line.EndPosition, head);
+            editor.ReplaceRange(line.Position, line.EndPosition, formattedLine);
             editor.Position = newCursorPos;
         }
 
@@ -551,20 +551,20 @@ namespace DaxscillaEditor
 
             if (tokens.Count == 0) { return; }
 
-            var penUltimateToken = DaxParserHelper.GetTokenAtPos(tokens, position - 1);
+            var cursorToken = DaxParserHelper.GetTokenAtPos(tokens, position - 1);
 
             // When the cursor sits after trailing whitespace, the token that ends exactly at the
             // cursor is used instead.
-            if (DaxParserHelper.IsWhitespace(penUltimateToken) && penUltimateToken.TokenIndex > 0 && tokens[penUltimateToken.TokenIndex - 1].StopIndex == position - 1)
+            if (DaxParserHelper.IsWhitespace(cursorToken) && cursorToken.TokenIndex > 0 && tokens[cursorToken.TokenIndex - 1].StopIndex == position - 1)
             {
                 // the previous token was stil close to the cursor
-                penUltimateToken = tokens[penUltimateToken.TokenIndex - 1];
+                cursorToken = tokens[cursorToken.TokenIndex - 1];
             }
 
-            var lastToken = DaxParserHelper.GetPrev(penUltimateToken, tokens);
+            var lastToken = DaxParserHelper.GetPrev(cursorToken, tokens);
             bool isLastOnSameLine = lastToken.StopIndex >= currentLine.Position;
 
-            CorrectCasings(editor, formattingOptions, autoFormatSettings, added, lastToken, penUltimateToken, tokens);
+            CorrectCasings(editor, formattingOptions, autoFormatSettings, added, lastToken, cursorToken, tokens);
 
             if (formattingOptions.SpaceAfterFunction && added == '(' && (DaxParserHelper.IsFunction(lastToken) && isLastOnSameLine))
             {
@@ -577,22 +577,22 @@ namespace DaxscillaEditor
                 if ((added == ')' || added == '}'))
                 {
                     // The closer that was just typed is matched backward to its opener.
-                    var removedIndex = FindMatchingBraceToken(tokens, penUltimateToken);
-                    if (removedIndex.TokenIndex >= 0)
+                    var openerToken = FindMatchingBraceToken(tokens, cursorToken);
+                    if (openerToken.TokenIndex >= 0)
                     {
                         // found a matching brace
-                        var line = removedIndex.Line;
-                        var lastLine = penUltimateToken.Line;
+                        var line = openerToken.Line;
+                        var lastLine = cursorToken.Line;
 
-                        var funcToken = DaxParserHelper.GetPrev(removedIndex, tokens);
+                        var funcToken = DaxParserHelper.GetPrev(openerToken, tokens);
                         // The range starts at the function name when it sits on the same line as
                         // "(", so the name-to-bracket spacing is normalized too.
-                        var startToken = funcToken.TokenIndex >= 0 && DaxParserHelper.IsFunction(funcToken) && funcToken.Line == removedIndex.Line ? funcToken : removedIndex;
+                        var startToken = funcToken.TokenIndex >= 0 && DaxParserHelper.IsFunction(funcToken) && funcToken.Line == openerToken.Line ? funcToken : openerToken;
 
                         if (line == lastLine)
                         {
                             // single line, merge all tokens in the same line
-                            var formatted = GetFormattedLine(tokens, formattingOptions, startToken.TokenIndex, penUltimateToken.TokenIndex,
+                            var formatted = GetFormattedLine(tokens, formattingOptions, startToken.TokenIndex, cursorToken.TokenIndex,
                                                                         editor.Position, out int newCursorPos);
                             editor.ReplaceRange(startToken.StartIndex, position, formatted);
                             editor.Position = newCursorPos;
@@ -600,25 +600,25 @@ namespace DaxscillaEditor
                         else
                         {
                             //multi line parse
-                            var addNLAfterOpen = DaxParserHelper.GetNext(removedIndex, tokens).Line == removedIndex.Line;
-                            var addNLBeforeClose= DaxParserHelper.GetPrev(penUltimateToken, tokens).Line == penUltimateToken.Line;
+                            var addNLAfterOpen = DaxParserHelper.GetNext(openerToken, tokens).Line == openerToken.Line;
+                            var addNLBeforeClose= DaxParserHelper.GetPrev(cursorToken, tokens).Line == cursorToken.Line;
                             if (addNLAfterOpen)
                             {
-                                editor.ReplaceRange(removedIndex.StartIndex + 1, removedIndex.StartIndex + 1, "\n", false);
+                                editor.ReplaceRange(openerToken.StartIndex + 1, openerToken.StartIndex + 1, "\n", false);
                                 // Each inserted newline pushes the closing line down by one.
                                 lastLine++;
                             }
                             if (addNLBeforeClose)
                             {
                                 // The newline after the opener has moved the closer one character on.
-                                var closerPos = penUltimateToken.StartIndex + (addNLAfterOpen ? 1 : 0);
+                                var closerPos = cursorToken.StartIndex + (addNLAfterOpen ? 1 : 0);
                                 editor.ReplaceRange(closerPos, closerPos, "\n", false);
                                 lastLine++;
                             }
                             // The brackets are re-lexed so the line-based token lookups below see
                             // the new lines.
                             if (addNLAfterOpen || addNLBeforeClose) { editor.Tokenize(); }
-                            var baseIndent = editor.GetIndent(removedIndex.Line);
+                            var baseIndent = editor.GetIndent(openerToken.Line);
                             var curIndentLevel = 0;
                             int prevLineScore = 0;
                             // The lines are reformatted bottom-up, so replacing a line does not
@@ -642,20 +642,20 @@ namespace DaxscillaEditor
                             {
                                 // This is the net bracket balance of the line: openers count +1
                                 // and closers count -1.
-                                var firstTokens = editor.Tokens.Where(t => t.Line == i
-                                                                           && (t.IsOpener() || t.IsCloser()))
-                                                                .Aggregate(0, (v, t) => t.IsOpener() ? v + 1 : v - 1);
+                                var lineScore = editor.Tokens.Where(t => t.Line == i
+                                                                         && (t.IsOpener() || t.IsCloser()))
+                                                              .Aggregate(0, (v, t) => t.IsOpener() ? v + 1 : v - 1);
 
                                 // A line is indented one level deeper after a line that opened
                                 // more brackets than it closed, and one level shallower when it
                                 // closes more than it opens.
                                 if (prevLineScore > 0) { curIndentLevel++; }
-                                if (firstTokens < 0) { curIndentLevel--; }
+                                if (lineScore < 0) { curIndentLevel--; }
 
                                 var indent = baseIndent + formattingOptions.IndentWidth * curIndentLevel;
                                 editor.SetIndent(i, indent, formattingOptions);
                 
-                                prevLineScore = firstTokens;
+                                prevLineScore = lineScore;
                             }
 
                             // The cursor goes to the end of the closing line, before its newline
@@ -668,7 +668,7 @@ namespace DaxscillaEditor
 
             if (autoFormatSettings.AutoIndentNewline && added == '\n')
             {
-                var openingBrace = FindOpeningBrace(tokens, penUltimateToken);
+                var openingBrace = FindOpeningBrace(tokens, cursorToken);
                 if (openingBrace.TokenIndex >= 0)
                 {
                     var closingBrace = FindMatchingBraceToken(tokens, openingBrace);
@@ -703,7 +703,7 @@ namespace DaxscillaEditor
                 }
                 else
                 {
-                    var prevToken = DaxParserHelper.GetPrev(penUltimateToken, tokens);
+                    var prevToken = DaxParserHelper.GetPrev(cursorToken, tokens);
                     if (prevToken.Type == TokenDefine)
                     {
                         var newIndent = editor.GetIndent(prevToken.Line) + formattingOptions.IndentWidth;
@@ -714,12 +714,12 @@ namespace DaxscillaEditor
                     }
                     else if (prevToken.Type == TokenAssign)
                     {
-                        var p = DaxParserHelper.GetPrev(prevToken, tokens);
-                        var potentialVar = DaxParserHelper.GetPrev(p, tokens);
+                        var nameToken = DaxParserHelper.GetPrev(prevToken, tokens);
+                        var potentialVar = DaxParserHelper.GetPrev(nameToken, tokens);
                         // A new line after "VAR name =" is indented one step from the VAR line.
-                        if (p.Type == TokenTableOrVariable && potentialVar.Type == TokenVar)
+                        if (nameToken.Type == TokenTableOrVariable && potentialVar.Type == TokenVar)
                         {
-                            var newIndent = editor.GetIndent(p.Line) + formattingOptions.IndentWidth;
+                            var newIndent = editor.GetIndent(nameToken.Line) + formattingOptions.IndentWidth;
                             currentLine = editor.GetLine(lineNumber);
                             editor.SetIndent(lineNumber, newIndent, formattingOptions);
 
@@ -921,8 +921,4 @@ namespace DaxscillaEditor
             }
         }
     }
-}
-
-namespace DaxscillaEditor.Features.Formatting
-{
 }

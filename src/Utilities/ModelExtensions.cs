@@ -6,7 +6,6 @@ using System.Linq;
 using Dax.Analyzer.Ast;
 
 
-using DaxscillaEditor.Features.Tokens;
 using Antlr4.Runtime;
 
 namespace DaxscillaEditor.Utilities
