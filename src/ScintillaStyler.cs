@@ -95,23 +95,23 @@ namespace DaxscillaEditor
                         popup.HighlightTextColor = theme.AutoCompleteHighlightTextColor.Value;
                 }
 
-                var cte = dscintilla.CalltipManager.Popup;
-                if (cte != null)
+                var calltipPopup = dscintilla.CalltipManager.Popup;
+                if (calltipPopup != null)
                 {
                     if (theme.CalltipBackColor != null)
-                        cte.BackColor = theme.CalltipBackColor.Value;
+                        calltipPopup.BackColor = theme.CalltipBackColor.Value;
 
                     if (theme.CalltipForeColor != null)
-                        cte.ForeColor = theme.CalltipForeColor.Value;
+                        calltipPopup.ForeColor = theme.CalltipForeColor.Value;
 
                     if (theme.CalltipUrlColor != null)
-                        cte.UrlColor = theme.CalltipUrlColor.Value;
+                        calltipPopup.UrlColor = theme.CalltipUrlColor.Value;
 
                     if (theme.CalltipDescriptionColor != null)
-                        cte.DescriptionTextColor = theme.CalltipDescriptionColor.Value;
+                        calltipPopup.DescriptionTextColor = theme.CalltipDescriptionColor.Value;
 
                     if (theme.CalltipHighlightColor != null)
-                        cte.HighlightColor = theme.CalltipHighlightColor.Value;
+                        calltipPopup.HighlightColor = theme.CalltipHighlightColor.Value;
                 }
             }
 

@@ -51,9 +51,9 @@ namespace DaxscillaEditor.Configuration
 		/// The defaults differ from a fresh instance: parenthesis spacing and quoted tables are on,
 		/// space after function and tabs are off, and the indent is 4.
 		/// </summary>
-		public static IDaxFormattingOptions Default => new MockOptions();
+		public static IDaxFormattingOptions Default => new DefaultOptions();
 
-		private class MockOptions : IDaxFormattingOptions
+		private class DefaultOptions : IDaxFormattingOptions
 		{
 			public bool ParenthesisSpacing { get; set; } = true;
 			public bool AlwaysQuoteTables { get; set; } = true;

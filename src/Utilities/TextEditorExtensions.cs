@@ -17,7 +17,7 @@ namespace DaxscillaEditor.Utilities
             untilPos = editor.AutoBraceManager?.AdjustAutoCompleteInsertion(fromPos, untilPos, text) ?? untilPos;
 
             editor.BeginUndoAction();
-            ((ITextEditor)editor).ReplaceRange(fromPos, untilPos, text, true);
+            editor.ReplaceRange(fromPos, untilPos, text, true);
             editor.Position = finalCursorPosition;
 
             if (text.Contains("("))

@@ -15,7 +15,7 @@ namespace DaxscillaEditor.Features.Refactoring
 {
     public class DaxRefactorManager
     {
-        private const int RefactoringIndicator = 3;
+        private const int RefactoringIndicator = Daxscilla.IndicatorRefactor;
 
         private readonly Daxscilla daxscilla;
 
@@ -48,7 +48,7 @@ namespace DaxscillaEditor.Features.Refactoring
             int current = daxscilla.CurrentPosition;
 
             // The main range is the one holding the caret; without one, no selections are rebuilt.
-            main = refactorRanges.FirstOrDefault(i => i.Start <= daxscilla.CurrentPosition && i.End >= daxscilla.CurrentPosition);
+            main = refactorRanges.FirstOrDefault(range => range.Start <= daxscilla.CurrentPosition && range.End >= daxscilla.CurrentPosition);
 
             if (main == null)
             {
@@ -248,8 +248,8 @@ namespace DaxscillaEditor.Features.Refactoring
 
         private void DoDefineCheck(DaxBaseNode node)
         {
-            // Defining copies a model measure, so it needs one and a non-default edit mode.
-            this.defineNode = node is MeasureRefNode measureRefNode && measureRefNode.Measure != null && daxscilla.DaxEditMode != default(DaxEditMode) ? measureRefNode : null;
+            // Defining copies a model measure, so it needs one and an edit mode other than Object.
+            this.defineNode = node is MeasureRefNode measureRefNode && measureRefNode.Measure != null && daxscilla.DaxEditMode != DaxEditMode.Object ? measureRefNode : null;
         }
 
         private DaxBaseNode renameNode;
