@@ -149,7 +149,7 @@ namespace DaxscillaEditor.Features.AutoBrace
         /// Symmetric; it swaps arguments so only the lower code point needs a case. A single quote
         /// may stand in for either square bracket.
         /// </summary>
-        private bool IsInterchangableAutoBrace(int c1, int c2)
+        private bool IsInterchangeableAutoBrace(int c1, int c2)
         {
             if (c1 == c2)
             {
@@ -157,7 +157,7 @@ namespace DaxscillaEditor.Features.AutoBrace
             }
             else if (c1 > c2)
             {
-                return IsInterchangableAutoBrace(c2, c1);
+                return IsInterchangeableAutoBrace(c2, c1);
             }
             else
             {
@@ -312,7 +312,7 @@ namespace DaxscillaEditor.Features.AutoBrace
         public int AdjustAutoCompleteInsertion(int fromPos, int untilPos, string text)
         {
             AutoBrace ab = GetAutoBrace(fromPos, untilPos);
-            if (ab != null && IsInterchangableAutoBrace(ab.StartChar, text.First()) && IsInterchangableAutoBrace(ab.StopChar, text.Last()))
+            if (ab != null && IsInterchangeableAutoBrace(ab.StartChar, text.First()) && IsInterchangeableAutoBrace(ab.StopChar, text.Last()))
             {
                 return ab.Stop;
             }

@@ -80,9 +80,7 @@ namespace DaxscillaEditor.Features.AutoComplete
 
         public void HandleEditorKeyDown(object sender, KeyEventArgs e)
         {
-            bool handled = false;
-
-            handled = InternalKeyDown(e);
+            bool handled = InternalKeyDown(e);
             if (handled)
             {
                 e.Handled = true;

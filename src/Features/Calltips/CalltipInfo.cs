@@ -322,7 +322,7 @@ namespace DaxscillaEditor.Features.Calltips
         }
 
         /// <summary>
-        /// The index of the token that contains the function.
+        /// The token type of the function.
         /// </summary>
         public int FunctionToken => Function.Token;
 
